@@ -170,10 +170,8 @@ app.Use(async (HttpContext context, RequestDelegate next) =>
         // Kerns Antwort auf ein zu großes Audio, nicht unsere 500er.
         context.Response.Clear();
         context.Response.StatusCode = StatusCodes.Status413PayloadTooLarge;
-        await context.Response.WriteAsJsonAsync(new {
-            code = "AUDIO_TOO_LARGE",
-            message = "Audiodatei überschreitet die Grenze.",
-        });
+        await Diktiergeraet.Service.Http.Api.Error(StatusCodes.Status413PayloadTooLarge,
+            "PAYLOAD_TOO_LARGE", "Audiodatei überschreitet die Grenze.").ExecuteAsync(context);
     }
 });
 

@@ -29,3 +29,21 @@ public sealed record AdminLatency(
 public sealed record AdminAccountCounts(int Total, int Verified, int Blocked);
 
 public sealed record AdminJobCounts(long Jobs, long AudioSeconds);
+
+public sealed record AdminInvite(
+    string Code,
+    string? OwnerAccountId,
+    DateTimeOffset CreatedAt,
+    DateTimeOffset ExpiresAt,
+    int MaxUses,
+    int Uses,
+    bool Revoked);
+
+public sealed record AdminInviteRequest(int MaxUses, int ValidDays);
+
+/// <summary>Partial update: an omitted value stays unchanged.</summary>
+public sealed record AdminSettingsRequest(int? FreeMinutes = null, RegistrationMode? Registration = null);
+
+public sealed record AdminBlockRequest(bool Blocked);
+
+public sealed record AdminGrantRequest(long Seconds);

@@ -15,10 +15,34 @@ public sealed record AuthEmailRequest(string Email);
 public sealed record MagicLinkAck(int? RetryAfterSeconds = null);
 
 /// <summary>
-/// The <c>{ data: { verificationToken } }</c> wrapper of <c>POST /api/v1/auth/verify</c>
-/// (CONTRACT.md §2.4 / §2.7) — the one-time token from the magic-link email.
+/// The body of <c>POST /api/v1/accounts/verify</c> and of the email-change verify: the
+/// challenge and the code the user received by email.
 /// </summary>
-public sealed record VerifyRequest(string VerificationToken);
+public sealed record VerifyRequest(string ChallengeId, string Code);
+
+/// <summary>The answer to register and login: the challenge the emailed code belongs to.</summary>
+public sealed record ChallengeResponse(string ChallengeId, DateTimeOffset ExpiresAt, int ResendAfterSeconds);
+
+public sealed record RegisterRequest(
+    string Name,
+    string Email,
+    UsageKind Usage,
+    Platform Platform,
+    string DeviceName,
+    string InviteCode,
+    bool MarketingOptIn);
+
+public sealed record LoginRequest(string Email, Platform Platform, string DeviceName);
+
+/// <summary>The unauthenticated <c>GET /api/v1/config</c>: what sign-in shows before an account exists.</summary>
+public sealed record PublicConfigResponse(
+    string ServiceVersion,
+    RegistrationMode Registration,
+    int FreeMinutes,
+    string? PrivacyUrl,
+    string? ImprintUrl,
+    string? TermsUrl,
+    bool InvitesAvailable);
 
 /// <summary>
 /// The <c>{ data: SessionOpen }</c> wrapper of <c>POST /api/v1/auth/verify</c> success

@@ -27,7 +27,7 @@ public enum DictationContext
 
 public enum Confidence { High, Medium, Low }
 public enum LengthClass { Short, Medium, Long }
-public enum UsageKind { Private, Business, Both }
+public enum UsageKind { Private, Business, Both, Unknown }
 public enum RegistrationMode { Open, Invite, Closed }
 
 public sealed record PairingCompleteResponse(

@@ -77,7 +77,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
 
         Backend = new BackendHost(dataDirectory);
         var packaged = ServerEndpoint.ReadPackagedUrl(AppContext.BaseDirectory);
-        Endpoint = ServerEndpoint.Resolve(_settings, packageUrl: packaged);
+        Endpoint = ServerEndpoint.Resolve(_settings, packagedUrl: packaged);
         var environment = Environment.GetEnvironmentVariable("DICTATION_SERVER_URL");
         ServerFromEnvironment = environment is { Length: > 0 };
         // The package URL only counts when neither the environment variable nor a saved ServerUrl
@@ -116,7 +116,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
             {
                 AccountMode = () => AccountMode,
                 NetworkAvailable = IsNetworkAvailable,
-                CanSend = () => _controller.Machine.State == DictationState.Idle || _controller.Machine.State == DictationState.Failed,
+                CanSend = () => _controller.Machine.State == DictationState.Idle || _controller.Machine.State == DictationState.Preview,
                 Owner = () => _monitor?.Account?.AccountId ?? "",
             });
 
@@ -217,7 +217,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
     public bool HotkeyRegistered { get; private set; }
     public bool KeyboardHookReady { get; private set; }
     public bool TestAudio { get; }
-    private bool HoldMode => _settings.Activation == ActivationMode.Hold;
+    private bool HoldMode => _settings.Activation == ActivationMode.HoldCtrlWin;
     /// <summary>
     /// While switched off, activation counts as ready. Otherwise hold mode needs the keyboard hook
     /// and toggle mode needs a registered hotkey.
@@ -252,7 +252,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
 
     private void OnProcessingTextChanged()
     {
-        if (_controller.Machine.State == DictationState.Transcribing)
+        if (_controller.Machine.State == DictationState.Processing)
         {
             _overlay.SetBusyText(_controller.ProcessingText);
         }
@@ -340,7 +340,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
         }
         else if (!autostart)
         {
-            _overlay.ShowNotice(NoticeKind.Information, StartupMessage());
+            _overlay.ShowNotice(NoticeKind.Info, StartupMessage());
         }
     }
 
@@ -428,7 +428,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
         _log.Write("Konto: Hinweis zum Guthaben");
         // A quota warning during a dictation is held and shown by OnStateChanged once the
         // dictation ends.
-        if (_controller.Machine.State == DictationState.Idle || _controller.Machine.State == DictationState.Failed)
+        if (_controller.Machine.State == DictationState.Idle || _controller.Machine.State == DictationState.Preview)
         {
             _overlay.ShowNotice(NoticeKind.Warning, text);
         }
@@ -446,7 +446,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
         }
         if (_account is null || _monitor is null)
         {
-            _overlay.ShowNotice(NoticeKind.Information, "Im Einzelplatzbetrieb gibt es kein Konto und kein Minutenguthaben. Der Kontobetrieb wird in den Einstellungen unter „Server (Kontobetrieb)“ eingerichtet.");
+            _overlay.ShowNotice(NoticeKind.Info, "Im Einzelplatzbetrieb gibt es kein Konto und kein Minutenguthaben. Der Kontobetrieb wird in den Einstellungen unter „Server (Kontobetrieb)“ eingerichtet.");
             return;
         }
         if (!_account.IsSignedIn)
@@ -460,7 +460,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
             return;
         }
         var window = new AccountWindow(_account, _monitor, Version, _log.Write);
-        window.Finished += message => OnUi(() => _overlay.ShowNotice(NoticeKind.Information, message));
+        window.Finished += message => OnUi(() => _overlay.ShowNotice(NoticeKind.Info, message));
         window.Closed += (_, _) =>
         {
             if (ReferenceEquals(_accountWindow, window))
@@ -528,7 +528,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
         }
         else if (_controller.Machine.State == DictationState.Idle)
         {
-            _overlay.ShowNotice(NoticeKind.Information, "Angemeldet. " + StartupMessage());
+            _overlay.ShowNotice(NoticeKind.Info, "Angemeldet. " + StartupMessage());
         }
     }
 
@@ -598,7 +598,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
     private void ApplyActivation()
     {
         _pushToTalk.LatchKey = _settings.LatchKey;
-        if (_settings.Enabled && _settings.Activation == ActivationMode.Hold)
+        if (_settings.Enabled && _settings.Activation == ActivationMode.HoldCtrlWin)
         {
             if (!_keyboard.IsInstalled)
             {
@@ -621,7 +621,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
             // through OnPushToTalk so a running recording is ended.
             OnPushToTalk(_pushToTalk.Reset());
         }
-        if (!_settings.Enabled || _settings.Activation != ActivationMode.Toggle)
+        if (!_settings.Enabled || _settings.Activation != ActivationMode.Hotkey)
         {
             _hotkeys.UnregisterToggle();
             _appliedHotkey = null;
@@ -694,16 +694,16 @@ internal sealed class AppController : ISettingsHost, IDisposable
             case PushToTalkCommand.Start:
                 StartFromKeys();
                 break;
-            case PushToTalkCommand.Latched:
+            case PushToTalkCommand.Latch:
                 _log.Write("Sprechtaste: eingerastet");
                 if (_controller.Machine.State == DictationState.Recording)
                 {
                     _overlay.SetLatched(true);
-                    _overlay.ShowNotice(NoticeKind.Information, "Eingerastet – mit ✓ oder erneut Strg + Windows abschließen.", TimeSpan.FromSeconds(2.5));
+                    _overlay.ShowNotice(NoticeKind.Info, "Eingerastet – mit ✓ oder erneut Strg + Windows abschließen.", TimeSpan.FromSeconds(2.5));
                 }
                 UpdateQuickAccess();
                 break;
-            case PushToTalkCommand.Confirm:
+            case PushToTalkCommand.Finish:
                 _log.Write("Sprechtaste: Abschluss");
                 _controller.Confirm();
                 break;
@@ -742,7 +742,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
         // Wir prüfen deshalb noch einmal, bevor im falschen Fenster weiter aufgenommen wird.
         var session = _controller.Machine.SessionId;
         var focus = await _focus.RefreshAsync();
-        if (_disposed || focus is null or FocusTargetKind.Supported
+        if (_disposed || focus is null or FocusTargetKind.Writable
             || _controller.Machine.State != DictationState.Recording
             || _controller.Machine.SessionId != session)
         {
@@ -781,14 +781,14 @@ internal sealed class AppController : ISettingsHost, IDisposable
         {
             return;
         }
-        if (rejection is StartRejection.TargetNotRecognized or StartRejection.MicrophoneUnavailable)
+        if (rejection is StartRejection.NoTextField)
         {
             var focus = await _focus.RefreshAsync();
             if (_disposed)
             {
                 return;
             }
-            if (focus == FocusTargetKind.Supported)
+            if (focus == FocusTargetKind.Writable)
             {
                 var retry = _pushToTalk.RetryStart();
                 if (retry.Command == PushToTalkCommand.Start)
@@ -799,14 +799,14 @@ internal sealed class AppController : ISettingsHost, IDisposable
                 {
                     // Der Nutzer hat bereits losgelassen: ein Neustart käme zu spät. Der
                     // Hinweis nennt den Ablauf.
-                    _overlay.ShowNotice(NoticeKind.Information, "Textfeld erkannt – bitte Strg + Windows noch einmal gedrückt halten.");
+                    _overlay.ShowNotice(NoticeKind.Info, "Textfeld erkannt – bitte Strg + Windows noch einmal gedrückt halten.");
                 }
                 return;
             }
             // A null focus becomes the default kind before the rejection is recomputed.
             rejection = QuickAccess.RejectionFor(focus.GetValueOrDefault());
         }
-        else if (rejection == StartRejection.Microphone)
+        else if (rejection == StartRejection.MicrophoneUnavailable)
         {
             await RefreshMicrophoneAsync();
             if (_disposed)
@@ -831,17 +831,16 @@ internal sealed class AppController : ISettingsHost, IDisposable
             return;
         }
         // Only the microphone rejection is an error. Every other rejection is shown as a warning.
-        var kind = rejection == StartRejection.Microphone ? NoticeKind.Error : NoticeKind.Warning;
+        var kind = rejection == StartRejection.MicrophoneUnavailable ? NoticeKind.Error : NoticeKind.Warning;
         _log.Write($"Hinweis: {QuickAccess.RejectionCode(rejection)} ({kind})");
-        if (rejection == StartRejection.TargetNotRecognized)
+        if (rejection == StartRejection.NoTextField)
         {
             _log.Write("Zielerkennung: " + _focus.Diagnosis);
         }
         var (action, handler) = rejection switch
         {
-            StartRejection.SignInRequired => (DictationMessages.ActionLabel(PreviewAction.OpenAccount), (Action?)ShowSignIn),
-            StartRejection.Microphone => (DictationMessages.ActionLabel(PreviewAction.OpenMicrophoneSettings), (Action?)OpenMicrophoneSettings),
-            StartRejection.MicrophoneUnavailable => (DictationMessages.ActionLabel(PreviewAction.OpenMicrophoneSettings), (Action?)ShowSettings),
+            StartRejection.SignInRequired => (DictationMessages.ActionLabel(PreviewAction.SignIn), (Action?)ShowSignIn),
+            StartRejection.MicrophoneUnavailable => (DictationMessages.ActionLabel(PreviewAction.OpenSettings), (Action?)ShowSettings),
             _ => ("", null),
         };
         _overlay.ShowNotice(kind, QuickAccess.RejectionMessage(rejection), null, action, handler);
@@ -910,17 +909,17 @@ internal sealed class AppController : ISettingsHost, IDisposable
         var state = CurrentQuickAccessState();
         // A missing sign-in is reported unless the tool is switched off, in which case the
         // disabled message takes precedence.
-        if (SignInMissing && state != QuickAccessState.Disabled)
+        if (SignInMissing && state != QuickAccessState.Aus)
         {
             ShowRejection(StartRejection.SignInRequired);
             return;
         }
-        if (state != QuickAccessState.BackendReady)
+        if (state != QuickAccessState.Bereit)
         {
             _log.Write($"Symbol: Klick ohne Start ({state})");
             _overlay.ShowNotice(
-                state == QuickAccessState.DictationPending ? NoticeKind.Error
-                    : state is QuickAccessState.BackendUnavailable or QuickAccessState.BackendStarting or QuickAccessState.MicrophoneUnavailable ? NoticeKind.Information
+                state == QuickAccessState.Fehler ? NoticeKind.Error
+                    : state is QuickAccessState.Aufnahme or QuickAccessState.Eingerastet or QuickAccessState.Verarbeitung ? NoticeKind.Info
                     : NoticeKind.Warning,
                 QuickAccess.ClickMessage(state));
             return;
@@ -1019,7 +1018,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
         // quick access with the recording already gone.
         OnPushToTalk(_pushToTalk.Reset());
         DiscardSilently();
-        SetMicrophone(MicrophoneStatus.Lost);
+        SetMicrophone(MicrophoneStatus.Faulted);
         _overlay.ShowNotice(NoticeKind.Error, "Das Mikrofon ist ausgefallen. Die Aufnahme wurde verworfen – nichts eingefügt.");
         RefreshMicrophoneAsync();
     }
@@ -1061,32 +1060,32 @@ internal sealed class AppController : ISettingsHost, IDisposable
         // the same failed device again.
         if (devices.Count == 0)
         {
-            SetMicrophone(MicrophoneStatus.NoDevice);
+            SetMicrophone(MicrophoneStatus.Missing);
         }
-        else if (_microphone == MicrophoneStatus.NoDevice
-            || (_microphone == MicrophoneStatus.Lost && changed))
+        else if (_microphone == MicrophoneStatus.Missing
+            || (_microphone == MicrophoneStatus.Faulted && changed))
         {
-            SetMicrophone(MicrophoneStatus.Unknown);
+            SetMicrophone(MicrophoneStatus.Available);
         }
     }
 
     private void OnNotice(DictationNotice notice)
     {
         _log.Write($"Hinweis: {notice.Code} ({notice.Kind})");
-        if (notice.Action == PreviewAction.OpenMicrophoneSettings)
+        if (notice.Action == PreviewAction.OpenSettings)
         {
             _overlay.ShowNotice(notice.Kind, notice.Message, null,
-                DictationMessages.ActionLabel(PreviewAction.OpenMicrophoneSettings), OpenMicrophoneSettings);
+                DictationMessages.ActionLabel(PreviewAction.OpenSettings), OpenMicrophoneSettings);
         }
         else if (notice.Code == QuickAccess.RejectionCode(StartRejection.MicrophoneUnavailable))
         {
             _overlay.ShowNotice(notice.Kind, notice.Message, null,
-                DictationMessages.ActionLabel(PreviewAction.OpenMicrophoneSettings), ShowSettings);
+                DictationMessages.ActionLabel(PreviewAction.OpenSettings), ShowSettings);
         }
-        else if (notice.Action == PreviewAction.CopyLast)
+        else if (notice.Action == PreviewAction.Copy)
         {
             _overlay.ShowNotice(notice.Kind, notice.Message, null,
-                DictationMessages.ActionLabel(PreviewAction.CopyLast), CopyLastDictation);
+                DictationMessages.ActionLabel(PreviewAction.Copy), CopyLastDictation);
         }
         else
         {
@@ -1095,7 +1094,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
         // These two codes mark the microphone as lost and trigger a device rescan.
         if (notice.Code is "MICROPHONE_ERROR" or "MICROPHONE_SILENT")
         {
-            SetMicrophone(MicrophoneStatus.Lost);
+            SetMicrophone(MicrophoneStatus.Faulted);
             RefreshMicrophoneAsync();
         }
     }
@@ -1114,10 +1113,10 @@ internal sealed class AppController : ISettingsHost, IDisposable
                 _pushToTalk.NotifyDictationEnded();
             }
             // Reaching transcription proves audio was captured, so a Lost status is cleared.
-            if (to == DictationState.Transcribing && _microphone == MicrophoneStatus.Lost)
+            if (to == DictationState.Processing && _microphone == MicrophoneStatus.Faulted)
             {
                 // Soter hat eine Aufnahme bekommen, also ist das Mikrofon wieder da.
-                SetMicrophone(MicrophoneStatus.Unknown);
+                SetMicrophone(MicrophoneStatus.Available);
             }
         }
         switch (to)
@@ -1127,11 +1126,11 @@ internal sealed class AppController : ISettingsHost, IDisposable
                 // recording starts.
                 _overlay.ShowRecording(NativeMethods.GetForegroundWindow(), Badge());
                 break;
-            case DictationState.Transcribing:
-                _overlay.ShowBusy(_controller.ProcessingText);
+            case DictationState.Processing:
+                _overlay.ShowBusy(_controller.ProcessingText, canCancel: true);
                 break;
             case DictationState.Inserting:
-                _overlay.ShowBusy("Füge ein …", strip: false);
+                _overlay.ShowBusy("Füge ein …", canCancel: false);
                 break;
             default:
                 _overlay.HideBar();
@@ -1140,29 +1139,29 @@ internal sealed class AppController : ISettingsHost, IDisposable
 
         if (to == DictationState.Idle)
         {
-            // Committed is the only trigger that means text was inserted. The quota warning is
+            // Inserted is the only trigger that means text was inserted. The quota warning is
             // attached to the "inserted" notice instead of being shown separately.
-            var inserted = trigger == DictationTrigger.Committed;
+            var inserted = trigger == DictationTrigger.Inserted;
             if (inserted && _pendingQuotaWarning.Length > 0)
             {
                 _overlay.ShowNotice(NoticeKind.Warning, "Eingefügt. " + _pendingQuotaWarning);
             }
             else if (inserted)
             {
-                _overlay.ShowNotice(NoticeKind.Information, "Eingefügt", TimeSpan.FromSeconds(1.2));
+                _overlay.ShowNotice(NoticeKind.Info, "Eingefügt", TimeSpan.FromSeconds(1.2));
             }
-            else if (trigger == DictationTrigger.Cancel && !_silentCancel && from is DictationState.Recording or DictationState.Transcribing)
+            else if (trigger == DictationTrigger.Cancel && !_silentCancel && from is DictationState.Recording or DictationState.Processing)
             {
-                _overlay.ShowNotice(NoticeKind.Information, "Verworfen – nichts eingefügt", TimeSpan.FromSeconds(1.6));
+                _overlay.ShowNotice(NoticeKind.Info, "Verworfen – nichts eingefügt", TimeSpan.FromSeconds(1.6));
             }
         }
         // This runs after the notice above. The held warning is shown alone only if it was not
         // already combined with "inserted", and it is always cleared once an Idle or Failed state
         // is reached.
-        if ((to == DictationState.Idle || to == DictationState.Failed) && _pendingQuotaWarning.Length > 0)
+        if ((to == DictationState.Idle || to == DictationState.Preview) && _pendingQuotaWarning.Length > 0)
         {
-            // Der Guthaben-Hinweis folgt auf den Ausgang der Erkennung (DictationTrigger.Committed).
-            if (trigger != DictationTrigger.Committed)
+            // Der Guthaben-Hinweis folgt auf den Ausgang der Erkennung (DictationTrigger.Inserted).
+            if (trigger != DictationTrigger.Inserted)
             {
                 _overlay.ShowNotice(NoticeKind.Warning, _pendingQuotaWarning);
             }
@@ -1184,7 +1183,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
         // Nur während der Aufnahme und der Erkennung. Im Fehlerzustand ist es eine
         // Tastenkombination wie jede andere und gehört wieder anderen Programmen.
         _hotkeys.SetCancelKey(_settings.EscapeCancels && _controller.Machine.State is
-            DictationState.Recording or DictationState.Transcribing);
+            DictationState.Recording or DictationState.Processing);
     }
 
     /// <summary>
@@ -1246,11 +1245,12 @@ internal sealed class AppController : ISettingsHost, IDisposable
         _log.Write("Vorschau: Aktion " + action);
         switch (action)
         {
-            case PreviewAction.OpenAccount:
+            case PreviewAction.SignIn:
                 ShowSignIn();
                 break;
             // OpenSettings from the preview leads to the account window, not to the settings
             // window.
+            case PreviewAction.ViewAccount:
             case PreviewAction.OpenSettings:
                 ShowAccount();
                 break;
@@ -1277,7 +1277,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
         // A zero handle means no window has been tracked yet.
         if (window == 0 || !await TargetProbe.ActivateAsync(window))
         {
-            ShowRejection(StartRejection.TargetNotRecognized);
+            ShowRejection(StartRejection.NoTextField);
             return;
         }
         await Task.Delay(150);
@@ -1356,7 +1356,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
         {
             return;
         }
-        _overlay.ShowNotice(NoticeKind.Information,
+        _overlay.ShowNotice(NoticeKind.Info,
             "Dein Diktat ist fertig. Kopieren oder später einfügen: Symbol im Infobereich → „Ausstehende Aufnahmen“.",
             TimeSpan.FromSeconds(12),
             "Einfügen", () => OnPendingInsert(id));
@@ -1366,7 +1366,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
     {
         _log.Write($"Ausstehende Aufnahme: gelöscht ({reason})");
         _overlay.ShowNotice(
-            reason == PendingDropReason.Incomplete ? NoticeKind.Information : NoticeKind.Warning,
+            reason == PendingDropReason.Unreadable ? NoticeKind.Info : NoticeKind.Warning,
             DictationMessages.ForPendingDrop(reason));
     }
 
@@ -1383,7 +1383,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
         var text = _pending.TextOf(id);
         if (text is null)
         {
-            _overlay.ShowNotice(NoticeKind.Information, "Diese Aufnahme gibt es nicht mehr.");
+            _overlay.ShowNotice(NoticeKind.Info, "Diese Aufnahme gibt es nicht mehr.");
             return;
         }
         // Derselbe Pfad wie das letzte Diktat: Fenster merken, erst einfügen,
@@ -1401,7 +1401,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
         var text = _pending.TextOf(id);
         if (text is null)
         {
-            _overlay.ShowNotice(NoticeKind.Information, "Diese Aufnahme gibt es nicht mehr.");
+            _overlay.ShowNotice(NoticeKind.Info, "Diese Aufnahme gibt es nicht mehr.");
             return;
         }
         try
@@ -1411,7 +1411,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
             Clipboard.SetDataObject(text, true);
             _pending.Remove(id);
             _log.Write("Ausstehende Aufnahme: kopiert und gelöscht");
-            _overlay.ShowNotice(NoticeKind.Information, "Diktat kopiert.", TimeSpan.FromSeconds(1.6));
+            _overlay.ShowNotice(NoticeKind.Info, "Diktat kopiert.", TimeSpan.FromSeconds(1.6));
         }
         catch (System.Runtime.InteropServices.COMException)
         {
@@ -1455,7 +1455,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
             }
             _pending.Remove(id);
             _log.Write("Ausstehende Aufnahme: vom Nutzer gelöscht");
-            _overlay.ShowNotice(NoticeKind.Information, "Gespeicherte Aufnahme gelöscht.", TimeSpan.FromSeconds(1.6));
+            _overlay.ShowNotice(NoticeKind.Info, "Gespeicherte Aufnahme gelöscht.", TimeSpan.FromSeconds(1.6));
         }
     }
 
@@ -1465,7 +1465,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
         {
             RemoveAllPending();
             _log.Write("Ausstehende Aufnahmen: alle vom Nutzer gelöscht");
-            _overlay.ShowNotice(NoticeKind.Information, "Alle gespeicherten Aufnahmen gelöscht.", TimeSpan.FromSeconds(1.6));
+            _overlay.ShowNotice(NoticeKind.Info, "Alle gespeicherten Aufnahmen gelöscht.", TimeSpan.FromSeconds(1.6));
         }
     }
 
@@ -1495,7 +1495,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
         // Im Leerlauf springt das Eingabegerät zuerst auf das gemerkte Fenster zurück,
         // danach wird eingefügt.
         if (_controller.HasLastDictation
-            && _controller.Machine.State is DictationState.Idle or DictationState.Failed)
+            && _controller.Machine.State is DictationState.Idle or DictationState.Preview)
         {
             var window = _tracker.LastWindow;
             if (window == 0 || !await TargetProbe.ActivateAsync(window))
@@ -1505,7 +1505,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
                 // aus, schlüge sie gleich wieder mit genau dieser Meldung fehl.
                 _overlay.ShowNotice(NoticeKind.Warning,
                     "Bitte wähle ein Textfeld aus oder kopiere das letzte Diktat.",
-                    null, DictationMessages.ActionLabel(PreviewAction.CopyLast), CopyLastDictation);
+                    null, DictationMessages.ActionLabel(PreviewAction.Copy), CopyLastDictation);
                 return null;
             }
             await Task.Delay(150);
@@ -1541,7 +1541,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
         var text = _controller.LastDictation;
         if (text is null)
         {
-            _overlay.ShowNotice(NoticeKind.Information, "Es gibt kein letztes Diktat.");
+            _overlay.ShowNotice(NoticeKind.Info, "Es gibt kein letztes Diktat.");
             return;
         }
         try
@@ -1550,7 +1550,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
             Clipboard.SetDataObject(text, true);
             _pending.Taken(text);
             _log.Write("Letztes Diktat: kopiert");
-            _overlay.ShowNotice(NoticeKind.Information, "Letztes Diktat kopiert.", TimeSpan.FromSeconds(1.6));
+            _overlay.ShowNotice(NoticeKind.Info, "Letztes Diktat kopiert.", TimeSpan.FromSeconds(1.6));
         }
         catch (System.Runtime.InteropServices.COMException)
         {
@@ -1558,7 +1558,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
             // aber kein Absturz.
             _log.Write("Letztes Diktat: Zwischenablage belegt");
             _overlay.ShowNotice(NoticeKind.Warning, "Die Zwischenablage ist gerade von einem anderen Programm belegt. Bitte versuche es noch einmal.",
-                null, DictationMessages.ActionLabel(PreviewAction.CopyLast), CopyLastDictation);
+                null, DictationMessages.ActionLabel(PreviewAction.Copy), CopyLastDictation);
         }
     }
 
@@ -1570,7 +1570,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
         }
         _controller.DiscardLastDictation();
         _log.Write("Letztes Diktat: verworfen");
-        _overlay.ShowNotice(NoticeKind.Information, "Letztes Diktat verworfen.", TimeSpan.FromSeconds(1.6));
+        _overlay.ShowNotice(NoticeKind.Info, "Letztes Diktat verworfen.", TimeSpan.FromSeconds(1.6));
     }
 
     /// <summary>
@@ -1633,11 +1633,11 @@ internal sealed class AppController : ISettingsHost, IDisposable
     private QuickAccessState CurrentQuickAccessState()
     {
         var state = _controller.Machine.State;
-        // Push-to-talk only counts as active while a recording exists, the hook is installed, and
-        // the key is still held.
+        // Push-to-talk only counts as latched while a recording exists, the hook is installed, and
+        // the recording is latched.
         var pushToTalkActive = state == DictationState.Recording
             && _keyboard.IsInstalled
-            && _pushToTalk.State == PushToTalkState.Holding;
+            && _pushToTalk.State == PushToTalkState.AufnahmeEingerastet;
         return QuickAccess.Evaluate(new QuickAccessInput(
             _settings.Enabled,
             state,
@@ -1657,8 +1657,8 @@ internal sealed class AppController : ISettingsHost, IDisposable
         _floating.SetState(state);
         // Repeating the last dictation is offered only when the last external focus was a
         // supported text field and a microphone device exists.
-        var textTargetReady = _focus.LastExternal == FocusTargetKind.Supported;
-        _tray.Update(state, dictation, canRepeat: textTargetReady && _microphone != MicrophoneStatus.NoDevice, Tooltip(state, dictation));
+        var textTargetReady = _focus.LastExternal == FocusTargetKind.Writable;
+        _tray.Update(state, dictation, canRepeat: textTargetReady && _microphone != MicrophoneStatus.Missing, Tooltip(state, dictation));
     }
 
     private string Tooltip(QuickAccessState state, DictationState dictation)
@@ -1666,11 +1666,11 @@ internal sealed class AppController : ISettingsHost, IDisposable
         // The order sets priority. Blocking states come first, then a waiting preview, the missing
         // sign-in or the backend state, then a missing hotkey or hook, and only then the ready
         // text.
-        if (state is QuickAccessState.Disabled or QuickAccessState.BackendUnavailable or QuickAccessState.BackendStarting or QuickAccessState.MicrophoneUnavailable)
+        if (state is QuickAccessState.Aus or QuickAccessState.Fehler)
         {
             return "Soter – " + QuickAccess.Text(state);
         }
-        if (dictation == DictationState.Failed)
+        if (dictation == DictationState.Preview)
         {
             return "Soter – Text wartet in der Vorschau";
         }
@@ -1698,7 +1698,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
                 ? "Soter – Strg + Windows ist nicht verfügbar (Einstellungen öffnen)"
                 : "Soter – Tastenkombination ist belegt (Einstellungen öffnen)";
         }
-        if (state == QuickAccessState.BackendReady)
+        if (state == QuickAccessState.Bereit)
         {
             return "Soter – bereit: " + (HoldMode ? "Strg + Windows halten" : UiText.DisplayHotkey(_settings.Hotkey));
         }
@@ -1761,9 +1761,9 @@ internal sealed class AppController : ISettingsHost, IDisposable
         }
         // Choosing a different microphone clears a Lost status so the new device is given a
         // chance.
-        if (_settings.Microphone != previousMicrophone && _microphone == MicrophoneStatus.Lost)
+        if (_settings.Microphone != previousMicrophone && _microphone == MicrophoneStatus.Faulted)
         {
-            SetMicrophone(MicrophoneStatus.Unknown);
+            SetMicrophone(MicrophoneStatus.Available);
         }
         ApplyActivation();
         ApplyCancelKey();

@@ -182,16 +182,7 @@ public sealed class AccountClient : IDictationBackend, IDictationPhases, IDispos
     // The token is captured once. The same value goes on the request and is later compared in
     // Drop, even if the session changes meanwhile.
     var token = Session?.Token ?? throw NotSignedIn();
-    var form = new MultipartFormDataContent();
-    form.Add(new StringContent(ContractJson.Serialize(metadata), Encoding.UTF8, "application/json"), "metadata");
-    for (var i = 0; i < wavSegments.Count; i++)
-    {
-      var part = new ByteArrayContent(wavSegments[i]);
-      part.Headers.ContentType = new MediaTypeHeaderValue("audio/wav");
-      // Parts are numbered with three digits in list order, for example segment-007.wav for index
-      // 7. That keeps their order visible to the server.
-      form.Add(part, "audio_segments[]", $"segment-{i:000}.wav");
-    }
+    var form = BackendClient.DictationForm(metadata, wavSegments);
 
     // ExchangeAsync is called directly rather than SendAsync, so a 402 reply can still report its
     // quota before the failure is thrown.
@@ -216,12 +207,7 @@ public sealed class AccountClient : IDictationBackend, IDictationPhases, IDispos
     var reply = await ExchangeAsync(HttpMethod.Get, DictationPhases.Path(clientSessionId), null, BackendClient.PhaseTimeout, token, cancellationToken).ConfigureAwait(false);
     // Any status other than 200 or 404 is reported as an invalid response. It bypasses Failure, so
     // a 401 here never drops the session.
-    return reply.Status switch
-    {
-      200 => Parse<DictationPhaseResponse>(reply.Body, reply.Status).Phase,
-      404 => null,
-      _ => throw new BackendException("BACKEND_INVALID_RESPONSE", $"Der Dienst hat mit Status {reply.Status} geantwortet.", reply.Status),
-    };
+    return BackendClient.PhaseOf(reply.Status, reply.Body);
   }
 
   private StoredSession? Session { get { lock (_gate) { return _session; } } }
@@ -284,8 +270,7 @@ public sealed class AccountClient : IDictationBackend, IDictationPhases, IDispos
 
   private static StringContent Json<T>(T value) => new(ContractJson.Serialize(value), Encoding.UTF8, "application/json");
 
-  private static T Parse<T>(string body, int? status = null) where T : class
-    => ContractJson.TryDeserialize<T>(body) ?? throw new BackendException("BACKEND_INVALID_RESPONSE", "Der Dienst hat eine unerwartete Antwort geliefert.", status);
+  private static T Parse<T>(string body, int? status = null) where T : class => BackendClient.Parse<T>(body, status);
 
   /// <summary>Keeps only ASCII letters, digits and '.', '-', '+', at most 20 characters,
   /// so the value is always a valid header.</summary>
@@ -301,18 +286,14 @@ public sealed class AccountClient : IDictationBackend, IDictationPhases, IDispos
   /// drops the session it was sent with.</summary>
   private BackendException Failure(Reply reply, string? usedToken)
   {
-    var error = ContractJson.TryDeserialize<ErrorResponse>(reply.Body);
-    var code = error?.ErrorCode ?? "BACKEND_INVALID_RESPONSE";
+    var failure = BackendClient.Failure(reply.Status, reply.Body, reply.RetryAfter);
     // Both status 401 and the UNAUTHORIZED error code are required. A 401 carrying any other code,
     // or a reply to an unauthenticated call, leaves the session untouched.
-    if (usedToken is not null && reply.Status == 401 && code == "UNAUTHORIZED")
+    if (usedToken is not null && reply.Status == 401 && failure.ErrorCode == "UNAUTHORIZED")
     {
       Drop(usedToken);
     }
-    return new BackendException(code, error?.Message is { Length: > 0 } message ? message : $"Der Dienst hat mit Status {reply.Status} geantwortet.", reply.Status)
-    {
-      RetryAfter = reply.RetryAfter,
-    };
+    return failure;
   }
 
   /// <param name="authenticated">Attach the session token; without a session the
@@ -354,33 +335,8 @@ public sealed class AccountClient : IDictationBackend, IDictationPhases, IDispos
       // value to header-safe ASCII.
       request.Headers.TryAddWithoutValidation("X-App-Version", _appVersion);
     }
-    using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-    timeoutSource.CancelAfter(timeout);
-    try
-    {
-      // With ResponseHeadersRead, the status arrives before the body. The body is then read under
-      // the same timeout token, so the limit covers the whole exchange and not only the headers.
-      using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeoutSource.Token).ConfigureAwait(false);
-      var replyBody = await response.Content.ReadAsStringAsync(timeoutSource.Token).ConfigureAwait(false);
-      return new Reply((int)response.StatusCode, replyBody, ReadQuota(response.Headers), ReadRetryAfter(response.Headers));
-    }
-    catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
-    {
-      throw;
-    }
-    catch (OperationCanceledException exception)
-    {
-      throw new BackendException("BACKEND_TIMEOUT", "Der Dienst hat nicht rechtzeitig geantwortet.", null, exception);
-    }
-    // a genuine TLS rejection must not look like an availability problem
-    catch (HttpRequestException exception) when (exception.InnerException is AuthenticationException)
-    {
-      throw new BackendException("BACKEND_CERTIFICATE_MISMATCH", "Das Zertifikat des Dienstes wurde nicht akzeptiert. Die Verbindung wurde abgebrochen.", null, exception);
-    }
-    catch (Exception exception) when (exception is HttpRequestException or IOException)
-    {
-      throw new BackendException("BACKEND_UNREACHABLE", "Der Dienst ist nicht erreichbar.", null, exception);
-    }
+    var (status, body, headers) = await BackendClient.ExchangeAsync(_http, request, timeout, cancellationToken).ConfigureAwait(false);
+    return new Reply(status, body, ReadQuota(headers), BackendClient.ReadRetryAfter(headers, _time));
   }
 
   /// <summary>Both counters or nothing: a half-parsed footer number would read as a fact.</summary>
@@ -402,17 +358,6 @@ public sealed class AccountClient : IDictationBackend, IDictationPhases, IDispos
     => headers.TryGetValues(name, out var values) && long.TryParse(values.FirstOrDefault(), NumberStyles.None, CultureInfo.InvariantCulture, out var value)
       ? value
       : null;
-
-  /// <summary>Seconds (RFC 9110) or an HTTP date; past or zero means no usable wait.</summary>
-  private TimeSpan? ReadRetryAfter(HttpResponseHeaders headers)
-  {
-    var value = headers.RetryAfter;
-    // A delta in seconds wins over a date. A date is converted against the injected TimeProvider,
-    // so a date 90 seconds ahead gives a 90-second wait.
-    TimeSpan? delay = value?.Delta ?? (value?.Date is { } date ? date - _time.GetUtcNow() : null);
-    // A null, zero or negative delay all yield null.
-    return delay > TimeSpan.Zero ? delay : null;
-  }
 
   /// <param name="Quota">The service's metering counters when the answer carried them,
   /// otherwise null.</param>

@@ -234,16 +234,17 @@ public sealed class AccountMonitor
 	{
 		// The timestamp is taken from the injected clock, so the "last updated" hint reflects when
 		// the client received the value, not a backend time.
-		var state = new QuotaState(account.Quota.GrantedSeconds, account.Quota.RemainingSeconds, _time.GetUtcNow());
+		// The quota is optional; without it the last known quota stays.
+		var state = account.Quota is { } quota ? new QuotaState(quota.GrantedSeconds, quota.RemainingSeconds, _time.GetUtcNow()) : null;
 		lock (_gate)
 		{
 			_account = account;
-			_quota = state;
+			_quota = state ?? _quota;
 			_online = true;
 		}
 		// Saving and raising Changed happen outside the lock so disk I/O and handlers never run
 		// while holding it.
-		_cache.Save(state);
+		if (state is not null) _cache.Save(state);
 		Changed?.Invoke();
 	}
 

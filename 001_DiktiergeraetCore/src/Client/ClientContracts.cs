@@ -1,8 +1,6 @@
 using System.Text.Json;
 using Diktiergeraet.Contracts;
-using Diktiergeraet.Core.Platform;
 using Diktiergeraet.Core.Session;
-using Diktiergeraet.Core.Transport;
 
 namespace Diktiergeraet.Core.Client;
 
@@ -32,7 +30,7 @@ public sealed record DictationControllerOptions
     /// </summary>
     public TimeSpan MinimumRecording { get; init; } = TimeSpan.FromMilliseconds(300);
     public Func<bool> RefocusOriginalTarget { get; init; } = () => true;
-    public Func<ModeOverride> Mode { get; init; } = () => ModeOverride.Default;
+    public Func<ModeOverride> Mode { get; init; } = () => ModeOverride.Auto;
     public Func<bool> AllowDictationInTerminal { get; init; } = () => false;
     public Func<bool> AllowMultilineInTerminal { get; init; } = () => false;
     public Func<bool> AccountMode { get; init; } = () => false;

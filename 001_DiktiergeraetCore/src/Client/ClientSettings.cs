@@ -10,7 +10,7 @@ public sealed record ClientSettings
 {
     public string Hotkey { get; init; } = "Ctrl+Shift+Space";
     public ActivationMode Activation { get; init; }
-    public Session.LatchKey LatchKey { get; init; } = Session.LatchKey.CapsLock;
+    public Session.LatchKey LatchKey { get; init; } = Session.LatchKey.Space;
     public bool Enabled { get; init; } = true;
     public bool ShowFloatingIcon { get; init; } = true;
     public string FloatingIconPositions { get; init; } = "";
@@ -18,7 +18,7 @@ public sealed record ClientSettings
     public bool MaskWindowsKey { get; init; }
     public ModeOverride Mode { get; init; } = ModeOverride.Auto;
     public string Microphone { get; init; } = "";
-    public InsertMethod InsertMethod { get; init; } = InsertMethod.SendInput;
+    public InsertMethod InsertMethod { get; init; } = InsertMethod.Clipboard;
     public bool RefocusOriginalTarget { get; init; } = true;
     public bool LanEnabled { get; init; }
     public bool EscapeCancels { get; init; } = true;
@@ -102,9 +102,9 @@ public sealed record ClientSettings
         Port = Port is >= 1024 and <= 65535 ? Port : 5443,
         Microphone = Microphone ?? "",
         Mode = Enum.IsDefined(Mode) ? Mode : ModeOverride.Auto,
-        InsertMethod = Enum.IsDefined(InsertMethod) ? InsertMethod : InsertMethod.SendInput,
+        InsertMethod = Enum.IsDefined(InsertMethod) ? InsertMethod : InsertMethod.Clipboard,
         Activation = Enum.IsDefined(Activation) ? Activation : default,
-        LatchKey = Enum.IsDefined(LatchKey) ? LatchKey : Session.LatchKey.CapsLock,
+        LatchKey = Enum.IsDefined(LatchKey) ? LatchKey : Session.LatchKey.Space,
         BarSize = Enum.IsDefined(BarSize) ? BarSize : BarSize.Normal,
         FloatingIconPositions = FloatingIconPlacement.Sanitize(FloatingIconPositions),
         CompatibleApps = Client.CompatibleApps.Sanitize(CompatibleApps),

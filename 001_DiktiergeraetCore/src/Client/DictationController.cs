@@ -341,7 +341,7 @@ public sealed class DictationController
                 // re-insert has no earlier capture to compare against.
                 var verdict = InsertionGuard.Decide(captured, captured,
                     captured != null && _probe.WindowExists(captured), text, terminalAllowed);
-                if (verdict.Decision != InsertDecision.InsertDirectly)
+                if (verdict.Decision != InsertDecision.Insert)
                 {
                     Notify(NoticeKind.Warning, "LAST_DICTATION_BLOCKED",
                         "Bitte wähle ein Textfeld aus oder kopiere das letzte Diktat.", PreviewAction.Copy);
@@ -407,7 +407,7 @@ public sealed class DictationController
             var segments = WavSegmenter.Split(pcm, 300, 45).Select(s => Wav.FromPcm(s.Span)).ToList();
             var metadata = new DictationMetadata(
                 recording.ClientSessionId,
-                Platform.Macos,
+                Platform.Windows,
                 _probe.SourceAppHint(target),
                 _options.Mode(),
                 _options.Locale,
@@ -499,7 +499,7 @@ public sealed class DictationController
             var verdict = await DecideAsync(captured, text);
             reason = verdict.Reason;
             detail = verdict.Detail;
-            if (verdict.Decision == InsertDecision.InsertDirectly)
+            if (verdict.Decision == InsertDecision.Insert)
             {
                 var outcome = await _inserter.InsertAsync(captured, text, CancellationToken.None);
                 if (outcome.Success)
@@ -553,7 +553,7 @@ public sealed class DictationController
         var now = _options.TimeProvider.GetUtcNow();
         // The deadline is set only on the first failure, so repeated retries never extend the
         // retention window.
-        var deadline = recording.Deadline ?? (recording.Deadline = now + _options.RetryRetention);
+        var deadline = recording.Deadline ??= now + _options.RetryRetention;
         var remaining = deadline - now;
         // A retry that failed after its deadline is not given a new window.
         if (remaining <= TimeSpan.Zero)
@@ -563,7 +563,7 @@ public sealed class DictationController
             SetPreview(stored
                 ? new PreviewContent("",
                     "Die Aufnahme ist gespeichert. Soter verarbeitet sie automatisch, sobald es wieder geht.",
-                    false, "RECORDING_QUEUED", "", PreviewAction.None, StoredRecording: true)
+                    false, "RECORDING_QUEUED", "", PreviewAction.None, Stored: true)
                 : new PreviewContent("",
                     "Die Aufnahme wurde nach 10 Minuten gelöscht. Bitte diktiere noch einmal.",
                     false, "RECORDING_EXPIRED", "", PreviewAction.None));
@@ -578,7 +578,7 @@ public sealed class DictationController
         // Store returns true for an already stored recording, so a renewed window does not write a
         // second file.
         SetPreview(new PreviewContent("", presentation.Message, true, ex.ErrorCode, "",
-            presentation.Action, StoredRecording: Store(recording)));
+            presentation.Action, Stored: Store(recording)));
     }
 
     /// <summary>
@@ -594,7 +594,7 @@ public sealed class DictationController
         // The matching wait endpoint is needed before any transcription produced the metadata, so
         // it is reconstructed from the same capture — the target is normally already known.
         var metadata = recording.Sent ?? new DictationMetadata(
-            recording.ClientSessionId, Platform.Macos,
+            recording.ClientSessionId, Platform.Windows,
             _probe.SourceAppHint(_target.IsCompletedSuccessfully ? _target.Result : null),
             _options.Mode(), _options.Locale,
             WavSegmenter.Split(recording.Pcm, 300, 45).Count);
@@ -770,14 +770,13 @@ public sealed class DictationController
 
     private void NotifyWarnings(DictationResult result)
     {
-        if (result.WarningCodes.Contains(WarningCode.FormattingSkipped)
-            || result.WarningCodes.Contains(WarningCode.FormattingFallback))
+        if (result.WarningCodes.Contains(WarningCode.ModelFallback))
         {
             Notify(NoticeKind.Warning, "FORMAT_FALLBACK",
                 "Die Formatierung war nicht sicher möglich. Eingefügt wurde der erkannte Wortlaut – bitte kurz prüfen.");
         }
-        else if (result.WarningCodes.Contains(WarningCode.LowConfidenceSpans)
-            || result.WarningCodes.Contains(WarningCode.UnsureWords))
+        else if (result.WarningCodes.Contains(WarningCode.LowConfidence)
+            || result.WarningCodes.Contains(WarningCode.AudioUnclear))
         {
             Notify(NoticeKind.Info, "LOW_CONFIDENCE",
                 "Eine Stelle war unsicher zu verstehen – bitte kurz prüfen.");

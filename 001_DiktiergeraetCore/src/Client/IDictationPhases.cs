@@ -5,6 +5,6 @@ namespace Diktiergeraet.Core.Client;
 /// </summary>
 public interface IDictationPhases
 {
-    /// <summary>The current phase of the dictation with the given client session id.</summary>
-    Task<string> GetPhaseAsync(string clientSessionId, CancellationToken cancellationToken);
+    /// <summary>The current phase of the dictation with the given client session id; null when none is running.</summary>
+    Task<string?> GetPhaseAsync(string clientSessionId, CancellationToken cancellationToken);
 }

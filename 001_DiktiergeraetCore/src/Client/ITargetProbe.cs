@@ -8,7 +8,7 @@ namespace Diktiergeraet.Core.Client;
 public interface ITargetProbe
 {
     /// <summary>Captures the focused target, optionally comparing it against an earlier capture.</summary>
-    Task<TargetSnapshot> CaptureAsync(TargetSnapshot? reference = null);
+    Task<TargetSnapshot?> CaptureAsync(TargetSnapshot? reference = null);
 
     /// <summary>Whether the window a target was taken from still exists.</summary>
     bool WindowExists(TargetSnapshot target);
@@ -16,6 +16,6 @@ public interface ITargetProbe
     /// <summary>Focuses a target taken earlier. False when that is not possible.</summary>
     Task<bool> TryRefocusAsync(TargetSnapshot target);
 
-    /// <summary>A product name for a source window. Null when unknown.</summary>
-    string? SourceAppHint(TargetSnapshot target);
+    /// <summary>A product name for a source window, or a fixed marker when unknown.</summary>
+    string SourceAppHint(TargetSnapshot? target);
 }

@@ -130,12 +130,12 @@ public sealed class PendingQueue : IPendingRecordings, IDisposable
             ClientSessionId: id,
             RecordedAt: capture.RecordedAt,
             PcmBytes: capture.Pcm.Length,
-            Checksum: PendingRecordingStore.Fingerprint(capture.Pcm),
+            PcmSha256: PendingRecordingStore.Fingerprint(capture.Pcm),
             SourceAppHint: capture.Metadata.SourceAppHint,
             ModeOverride: capture.Metadata.ModeOverride,
             Locale: capture.Metadata.Locale,
             Attempts: 0,
-            Held: false,
+            Done: false,
             Owner: OwnerTag(_options.Owner()),
             NeedsSignIn: false);
 
@@ -220,7 +220,7 @@ public sealed class PendingQueue : IPendingRecordings, IDisposable
     public void RetryNow(string clientSessionId)
     {
         lock (_gate)
-            if (_entries.TryGetValue(clientSessionId, out var entry) && entry.State is PendingState.Failed or PendingState.NeedsSignIn && !entry.Held)
+            if (_entries.TryGetValue(clientSessionId, out var entry) && entry.State is PendingState.Paused or PendingState.NeedsSignIn && !entry.Held)
                 entry.State = PendingState.Waiting;
         Kick();
     }
@@ -332,8 +332,8 @@ public sealed class PendingQueue : IPendingRecordings, IDisposable
             // The recording is split into segments, and each segment is wrapped as WAV before
             // sending.
             var segments = Diktiergeraet.Core.Audio.WavSegmenter.Split(pcm, 300, 45).Select(s => Diktiergeraet.Core.Audio.Wav.FromPcm(s.Span)).ToList();
-            var metadata = new Diktiergeraet.Contracts.DictationMetadata(meta.ClientSessionId, Diktiergeraet.Contracts.Platform.Macos,
-                meta.SourceAppHint, meta.ModeOverride, meta.Locale, segments.Count);
+            var metadata = new Diktiergeraet.Contracts.DictationMetadata(meta.ClientSessionId, Diktiergeraet.Contracts.Platform.Windows,
+                meta.SourceAppHint ?? "UNKNOWN", meta.ModeOverride, meta.Locale ?? "de-AT", segments.Count);
             // The service reports the same session as still in progress: wait at most 30 s (2 s
             // when no RetryAfter is given), up to five more times, then handle it as a failure.
             for (var repeat = 0; ; repeat++)
@@ -424,7 +424,7 @@ public sealed class PendingQueue : IPendingRecordings, IDisposable
                     entry.Meta = entry.Meta with { Attempts = entry.Meta.Attempts + 1 };
                     updated.Add(entry.Meta);
                 }
-                entry.State = entry.Meta.Attempts >= _options.MaxAutoAttempts ? PendingState.Failed : PendingState.Waiting;
+                entry.State = entry.Meta.Attempts >= _options.MaxAutoAttempts ? PendingState.Paused : PendingState.Waiting;
             }
             var delays = _options.RetryDelays;
             // _failures counts failures in a row across recordings; the delay grows with each one,

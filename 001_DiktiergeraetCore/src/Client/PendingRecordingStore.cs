@@ -210,6 +210,29 @@ public sealed class PendingRecordingStore
         }
     }
 
+    /// <summary>
+    /// The committed recordings: every readable meta whose audio — or, once done, whose text — is
+    /// still beside it. A meta without it is a partial write and is left out.
+    /// </summary>
+    public IReadOnlyList<PendingMeta> List()
+    {
+        lock (_files)
+        {
+            try
+            {
+                if (!Directory.Exists(_directory)) return [];
+                return [.. Directory.GetFiles(_directory, "*" + MetaExtension)
+                    .Select(path => ReadMeta(Path.GetFileNameWithoutExtension(path)))
+                    .OfType<PendingMeta>()
+                    .Where(meta => File.Exists(meta.Done ? TextPath(meta.ClientSessionId) : AudioPath(meta.ClientSessionId)))];
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                return [];
+            }
+        }
+    }
+
     /// <summary>Removes a recording and anything else named with its identifier.</summary>
     public void Delete(string id)
     {

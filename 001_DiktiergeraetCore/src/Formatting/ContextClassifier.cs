@@ -123,19 +123,19 @@ public static partial class ContextClassifier
     {
         switch (mode)
         {
-            case ModeOverride.Chat:
-                return DictationContext.Chat;
-            case ModeOverride.FormalBusinessMail:
-                return DictationContext.FormalBusinessMail;
-            case ModeOverride.Terminal:
-                return DictationContext.Terminal;
+            case ModeOverride.Private:
+                return DictationContext.PrivateChat;
+            case ModeOverride.Business:
+                return DictationContext.BusinessEmail;
+            case ModeOverride.Technical:
+                return DictationContext.TechTask;
         }
         // Words are tokenised before the empty check; the later words[0] access relies on the
         // empty check returning for texts with no words.
         IReadOnlyList<string> words = TextTokens.Words(text);
         if (TextTokens.IsEmptyOrFiller(text))
         {
-            return DictationContext.Empty;
+            return DictationContext.Unknown;
         }
 
         // Hints are compared upper-case and trimmed, so " outlook " matches the mail hint set.
@@ -161,14 +161,14 @@ public static partial class ContextClassifier
         // Business wins before dialect, but without a formal marker any dialect word vetoes it.
         if (businessScore >= 3 && (salutation || closing || address || dialectScore == 0))
         {
-            return DictationContext.FormalBusinessMail;
+            return DictationContext.BusinessEmail;
         }
 
         // Example: one dialect word (2) plus a chat hint (1) reaches 3; a single weak word never
         // counts without a strong one.
         if (dialectScore >= 1 && (dialectScore * 2) + weakOnly + (hasChatHint ? 1 : 0) + (words.Any(InformalAddress.Contains) ? 1 : 0) >= 3)
         {
-            return DictationContext.Chat;
+            return DictationContext.PrivateChat;
         }
 
         // Identifiers weigh double; an agent name only scores as the first word of the text.
@@ -178,12 +178,12 @@ public static partial class ContextClassifier
             + (AgentNames.Contains(words[0]) ? 2 : 0);
         if (techScore >= 3)
         {
-            return DictationContext.Terminal;
+            return DictationContext.TechTask;
         }
 
         if (hasChatHint && words.Count > 8)
         {
-            return DictationContext.Chat;
+            return DictationContext.PrivateChat;
         }
 
         // An unpunctuated tail counts as one more sentence; at least one sentence is assumed.
@@ -191,10 +191,10 @@ public static partial class ContextClassifier
         // Note apps lower the free-text threshold from three sentences to two.
         if (sentences >= 3 || words.Count >= 30 || (NoteHints.Contains(source) && sentences >= 2))
         {
-            return DictationContext.FreeText;
+            return DictationContext.LongThought;
         }
 
-        return DictationContext.Default;
+        return DictationContext.ShortReply;
     }
 
     private static bool EndsWithoutPunctuation(string text)

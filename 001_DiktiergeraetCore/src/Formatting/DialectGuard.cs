@@ -42,10 +42,10 @@ public static class DialectGuard
         // decides, and Chat as override also protects.
         return input.ModeOverride switch
         {
-            ModeOverride.FormalBusinessMail or ModeOverride.Terminal => false,
-            ModeOverride.FreeText => true,
+            ModeOverride.Business or ModeOverride.Technical => false,
+            ModeOverride.Private => true,
             _ => ContextClassifier.Classify(input.Transcript, input.SourceAppHint, input.ModeOverride)
-                is not (DictationContext.FormalBusinessMail or DictationContext.Terminal),
+                is not (DictationContext.BusinessEmail or DictationContext.TechTask),
         };
     }
 

@@ -49,15 +49,15 @@ public sealed partial class RuleBasedFormatter
         // Blank or filler-only dictation returns empty output flagged as unformatted.
         if (TextTokens.IsEmptyOrFiller(text))
         {
-            return new FormatterOutput(string.Empty, DictationContext.Unknown, Confidence.High, new[] { WarningCode.Unformatted });
+            return new FormatterOutput(string.Empty, DictationContext.Unknown, Confidence.High, new[] { WarningCode.EmptyTranscript });
         }
 
         var context = ContextClassifier.Classify(text, input.SourceAppHint, input.ModeOverride);
-        if (input.ModeOverride == ModeOverride.Raw)
+        if (input.ModeOverride == ModeOverride.Literal)
         {
             // Raw mode skips corrections, numbers and layout and only fixes the first letter and
             // final punctuation.
-            return new FormatterOutput(FinishSentence(CapitalizeFirst(text)), context, Confidence.High, new[] { WarningCode.AutoDetected });
+            return new FormatterOutput(FinishSentence(CapitalizeFirst(text)), context, Confidence.High, new[] { WarningCode.None });
         }
 
         text = ApplySelfCorrections(text);
@@ -69,17 +69,17 @@ public sealed partial class RuleBasedFormatter
         string preview;
         switch (context)
         {
-            case DictationContext.Business: preview = FormatBusiness(text); break;
+            case DictationContext.BusinessEmail: preview = FormatBusiness(text); break;
             // In chat a leading agent name followed by a lowercase word is split off with a comma,
             // and "dann" gets a comma unless it already follows punctuation or "und".
-            case DictationContext.Chat: preview = FormatPlainOrList(ThenWithoutComma().Replace(AgentAddress().Replace(text, "${name}, "), ", dann ")); break;
+            case DictationContext.PrivateChat: preview = FormatPlainOrList(ThenWithoutComma().Replace(AgentAddress().Replace(text, "${name}, "), ", dann ")); break;
             case DictationContext.LongThought: preview = FormatLongThought(text); break;
             default: preview = FormatPlainOrList(text); break;
         }
 
         return incomplete
-            ? new FormatterOutput(preview, context, Confidence.Medium, new[] { WarningCode.Incomplete })
-            : new FormatterOutput(preview, context, Confidence.High, new[] { WarningCode.AutoDetected });
+            ? new FormatterOutput(preview, context, Confidence.Medium, new[] { WarningCode.MeaningCheck })
+            : new FormatterOutput(preview, context, Confidence.High, new[] { WarningCode.None });
     }
 
     private static readonly string[] ListMarkers =

@@ -46,16 +46,16 @@ public static partial class SafetyValidator
         // The ":00" suffix is stripped so "14:00" yields only 14 and list numbering such as "1. "
         // is ignored entirely.
         var output = FullHourSuffix().Replace(ListNumbering().Replace(formatted, ""), "");
-        var accepted = GermanNumbers.ExtractValues(transcript, includeSpelledOut: true, includeRomanNumerals: true);
+        var accepted = GermanNumbers.ExtractValues(transcript, includeWords: true, includeAmbiguousOne: true);
         AddSpecialValues(sourceWords, accepted);
-        foreach (var value in GermanNumbers.ExtractValues(output, includeSpelledOut: false, includeRomanNumerals: false))
+        foreach (var value in GermanNumbers.ExtractValues(output, includeWords: false, includeAmbiguousOne: false))
             if (!accepted.Contains(value) && !(value.Contains(',') && value.Split(',').All(part => accepted.Contains(GermanNumbers.NormalizeDigits(part)) || accepted.Contains(part))))
             {
                 violations.Add(NumberAdded);
                 break;
             }
-        var sourceValues = GermanNumbers.ExtractValues(transcript, includeSpelledOut: true, includeRomanNumerals: false);
-        var present = GermanNumbers.ExtractValues(output, includeSpelledOut: true, includeRomanNumerals: true);
+        var sourceValues = GermanNumbers.ExtractValues(transcript, includeWords: true, includeAmbiguousOne: false);
+        var present = GermanNumbers.ExtractValues(output, includeWords: true, includeAmbiguousOne: true);
         AddSpecialValues(TextTokens.Words(output), present);
         foreach (var value in present.ToArray())
             if (value.Contains(','))

@@ -139,8 +139,8 @@ public sealed class DictationPipeline(ITranscriber transcriber, IFormatter forma
         if (TextTokens.IsEmptyOrFiller(raw))
         {
             // Nichts verwertbar Gesagtes: keine Formatierung.
-            var empty = new DictationResult("", "", DictationContext.NeutralProsa, Confidence.High,
-                [WarningCode.EmptyOrFillerTranscript], options.FormatPromptVersion);
+            var empty = new DictationResult("", "", DictationContext.Unknown, Confidence.High,
+                [WarningCode.EmptyTranscript], options.FormatPromptVersion);
             // The formatter is never called on this path, so format time is zero and no fallback
             // is recorded.
             return new PipelineOutcome(empty, new PipelineMetrics(audioSeconds, segments.Count, silent,
@@ -175,7 +175,7 @@ public sealed class DictationPipeline(ITranscriber transcriber, IFormatter forma
             // status code the suffix is omitted.
             string code = $"FORMATTER_{exception.Failure.ToString().ToUpperInvariant()}"
                 + (exception.StatusCode is { } status ? $"_HTTP{status.ToString(CultureInfo.InvariantCulture)}" : "");
-            return (Fallback(input, WarningCode.FormatterUnavailable), true, [code]);
+            return (Fallback(input, WarningCode.ModelFallback), true, [code]);
         }
 
         // Line endings are normalised before trimming and validation, so the checks compare text
@@ -183,7 +183,7 @@ public sealed class DictationPipeline(ITranscriber transcriber, IFormatter forma
         string formatted = output.FormattedText.Replace("\r\n", "\n").Trim();
         if (formatted.Length == 0)
         {
-            return (Fallback(input, WarningCode.FormatterUnavailable), true, ["FORMATTER_EMPTY"]);
+            return (Fallback(input, WarningCode.ModelFallback), true, ["FORMATTER_EMPTY"]);
         }
 
         // Zwei Prüfungen: die Inhaltsgrenzen und die Dialekterhaltung.
@@ -191,20 +191,20 @@ public sealed class DictationPipeline(ITranscriber transcriber, IFormatter forma
         IReadOnlyList<string> violations = SafetyValidator.Validate(input.Transcript, formatted);
         if (violations.Count > 0)
         {
-            // A safety violation adds SafetyFlag as well; dialect and formatter failures carry
-            // only FormatterUnavailable.
-            return (Fallback(input, WarningCode.FormatterUnavailable, WarningCode.SafetyFlag), true, violations);
+            // A safety violation adds MeaningCheck as well; dialect and formatter failures carry
+            // only ModelFallback.
+            return (Fallback(input, WarningCode.ModelFallback, WarningCode.MeaningCheck), true, violations);
         }
         IReadOnlyList<string> dialectViolations = DialectGuard.Check(input.Transcript, formatted, DialectGuard.Protects(input));
         if (dialectViolations.Count > 0)
         {
-            return (Fallback(input, WarningCode.FormatterUnavailable), true, dialectViolations);
+            return (Fallback(input, WarningCode.ModelFallback), true, dialectViolations);
         }
 
-        // Incoming empty or OK markers are discarded so that FormattedOk appears only when no
+        // Incoming empty or OK markers are discarded so that None appears only when no
         // other warning remains.
         var warnings = output.WarningCodes
-            .Where(w => w is not WarningCode.EmptyOrFillerTranscript and not WarningCode.FormattedOk)
+            .Where(w => w is not WarningCode.EmptyTranscript and not WarningCode.None)
             .Distinct()
             .ToList();
         if (output.Confidence == Confidence.Low && !warnings.Contains(WarningCode.LowConfidence))
@@ -213,7 +213,7 @@ public sealed class DictationPipeline(ITranscriber transcriber, IFormatter forma
         }
         if (warnings.Count == 0)
         {
-            warnings.Add(WarningCode.FormattedOk);
+            warnings.Add(WarningCode.None);
         }
 
         var result = new DictationResult(formatted, input.Transcript, output.Context, output.Confidence,

@@ -101,7 +101,7 @@ public sealed class PushToTalkStateMachine
             if (key == _heldLatchKey)
             {
                 _heldLatchKey = null;
-                return new PushToTalkResult(PushToTalkCommand.None, Handled: true, StartRejection.None);
+                return new PushToTalkResult(PushToTalkCommand.None, Swallow: true, StartRejection.None);
             }
 
             return PushToTalkResult.Nothing;
@@ -192,7 +192,7 @@ public sealed class PushToTalkStateMachine
             _rejectedHold = false;
             _state = PushToTalkState.AufnahmeGedrueckt;
             _pressedAt = _time.GetTimestamp();
-            return new PushToTalkResult(PushToTalkCommand.Start, Handled: false);
+            return new PushToTalkResult(PushToTalkCommand.Start, Swallow: false);
         }
     }
 
@@ -243,7 +243,7 @@ public sealed class PushToTalkStateMachine
             _releaseRequired = false;
             _state = PushToTalkState.Bereit;
             return wasRecording
-                ? new PushToTalkResult(PushToTalkCommand.Discard, Handled: false)
+                ? new PushToTalkResult(PushToTalkCommand.Discard, Swallow: false)
                 : PushToTalkResult.Nothing;
         }
     }
@@ -283,24 +283,24 @@ public sealed class PushToTalkStateMachine
                     {
                         _state = PushToTalkState.AufnahmeGedrueckt;
                         _pressedAt = _time.GetTimestamp();
-                        return new PushToTalkResult(PushToTalkCommand.Start, Handled: false);
+                        return new PushToTalkResult(PushToTalkCommand.Start, Swallow: false);
                     }
                     _state = PushToTalkState.WarteAufLoslassen;
                     _rejectedHold = true;
-                    return new PushToTalkResult(PushToTalkCommand.Rejected, Handled: false, Rejection: rejection);
+                    return new PushToTalkResult(PushToTalkCommand.Rejected, Swallow: false, Rejection: rejection);
                 }
                 break;
 
             case PushToTalkState.AufnahmeGedrueckt:
                 if (!Combo)
                 {
-                    // With a 250 ms threshold, a hold of 180 ms gives DiscardTap and a hold of 400
+                    // With a 250 ms threshold, a hold of 180 ms gives Discard and a hold of 400
                     // ms gives Finish.
                     var elapsed = _time.GetElapsedTime(_pressedAt);
                     _state = AllReleased ? PushToTalkState.Bereit : PushToTalkState.WarteAufLoslassen;
                     return new PushToTalkResult(
-                        elapsed < _tapThreshold ? PushToTalkCommand.DiscardTap : PushToTalkCommand.Finish,
-                        Handled: false);
+                        elapsed < _tapThreshold ? PushToTalkCommand.Discard : PushToTalkCommand.Finish,
+                        Swallow: false);
                 }
                 break;
 
@@ -315,7 +315,7 @@ public sealed class PushToTalkStateMachine
                 else if (!wasCombo && Combo)
                 {
                     _state = PushToTalkState.WarteAufLoslassen;
-                    return new PushToTalkResult(PushToTalkCommand.Finish, Handled: false);
+                    return new PushToTalkResult(PushToTalkCommand.Finish, Swallow: false);
                 }
                 break;
 
@@ -333,7 +333,7 @@ public sealed class PushToTalkStateMachine
     {
         // Autorepeat of the latching key is swallowed without changing state.
         if (key == _heldLatchKey)
-            return new PushToTalkResult(PushToTalkCommand.None, Handled: true);
+            return new PushToTalkResult(PushToTalkCommand.None, Swallow: true);
 
         switch (_state)
         {
@@ -341,13 +341,13 @@ public sealed class PushToTalkStateMachine
                 _state = PushToTalkState.AufnahmeEingerastet;
                 _heldLatchKey = key;
                 _releaseRequired = true;
-                return new PushToTalkResult(PushToTalkCommand.Latch, Handled: true);
+                return new PushToTalkResult(PushToTalkCommand.Latch, Swallow: true);
 
             // A latch key pressed again while leftover keys are still held is only swallowed and
             // its release tracked.
             case PushToTalkState.AufnahmeEingerastet when _releaseRequired:
                 _heldLatchKey = key;
-                return new PushToTalkResult(PushToTalkCommand.None, Handled: true);
+                return new PushToTalkResult(PushToTalkCommand.None, Swallow: true);
         }
 
         // In any other state the latch key acts like a foreign key and breaks the combination.
@@ -369,7 +369,7 @@ public sealed class PushToTalkStateMachine
                 _state = PushToTalkState.WarteAufLoslassen;
                 // Any other key during a held recording turns it into an ordinary shortcut, so the
                 // recording is dropped, not finished.
-                return new PushToTalkResult(PushToTalkCommand.Discard, Handled: false);
+                return new PushToTalkResult(PushToTalkCommand.Discard, Swallow: false);
             case PushToTalkState.WarteAufLoslassen:
                 _rejectedHold = false;
                 break;

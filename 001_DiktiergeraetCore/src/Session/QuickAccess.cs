@@ -22,7 +22,7 @@ public static class QuickAccess
         {
             return input.Latched ? QuickAccessState.Eingerastet : QuickAccessState.Aufnahme;
         }
-        if (input.Dictation is DictationState.Transcribing or DictationState.Formatting)
+        if (input.Dictation is DictationState.Processing)
         {
             return QuickAccessState.Verarbeitung;
         }

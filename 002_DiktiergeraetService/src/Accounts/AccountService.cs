@@ -2,7 +2,6 @@ using System.Net.Mail;
 using System.Security.Cryptography;
 using System.Text;
 using Diktiergeraet.Contracts;
-using Diktiergeraet.Service.Jobs;
 using Diktiergeraet.Service.Security;
 using Microsoft.Data.Sqlite;
 
@@ -183,7 +182,7 @@ internal sealed class AccountService
             // Das Konto entsteht erst, wenn der Code aus der Mail bestätigt ist; die Obergrenzen werden dabei gezählt.
             if (accountId is null && challenge.Kind == KindRegister)
             {
-                // The stored invite code is passed on; a missing one becomes empty. In InviteOnly
+                // The stored invite code is passed on; a missing one becomes empty. In Invite
                 // mode an empty code gives INVITE_REQUIRED.
                 var name = challenge.InviteCode ?? "";
                 // The limits are checked again and now counted, because the mode, the daily total
@@ -202,7 +201,7 @@ internal sealed class AccountService
                 db.Exec("INSERT INTO accounts (id, email, name, usage, marketing_opt_in, marketing_granted_at, created_at, verified_at, granted_seconds, quota_updated_at) VALUES (@id, @email, @name, @usage, @marketing, @marketingAt, @now, @now, @granted, @now)",
                     ("@id", accountId), ("@email", challenge.Email), ("@name", challenge.Name ?? ""), ("@usage", challenge.Usage ?? DbText.Of(UsageKind.Unknown)),
                     ("@marketing", challenge.MarketingOptIn ? 1 : 0),
-                    ("@marketingAt", challenge.MarketingOptIn ? DbTime.ToDb(now) : null),
+                    ("@marketingAt", challenge.MarketingOptIn ? (long?)DbTime.ToDb(now) : null),
                     ("@now", DbTime.ToDb(now)), ("@granted", starter));
                 _logger.LogInformation("Konto angelegt: {AccountId}, Startguthaben: {Starter}", accountId, firstHere ? "ja" : "schon vergeben");
             }
@@ -525,9 +524,9 @@ internal sealed class AccountService
 
     private ApiFailure? CheckRegistration(Db db, string invite, DateTimeOffset now) => _runtime.Registration switch
     {
-        RegistrationMode.InviteOnly when invite.Length == 0 =>
+        RegistrationMode.Invite when invite.Length == 0 =>
             new ApiFailure(StatusCodes.Status403Forbidden, "INVITE_REQUIRED", "Für die Registrierung brauchst du im Moment einen Einladungscode."),
-        RegistrationMode.InviteOnly when !InviteService.IsUsable(db, invite, now, _settings) => ApiFailure.InviteInvalid,
+        RegistrationMode.Invite when !InviteService.IsUsable(db, invite, now, _settings) => ApiFailure.InviteInvalid,
         RegistrationMode.Closed => new ApiFailure(StatusCodes.Status403Forbidden, "REGISTRATION_CLOSED", "Im Moment werden keine neuen Konten angelegt."),
         _ => null,
     };

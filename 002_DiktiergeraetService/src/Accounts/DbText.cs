@@ -14,8 +14,8 @@ internal static class DbText
 
     public static string Of(Platform platform) => platform.ToString().ToUpperInvariant();
 
-    /// <summary>An unknown or missing value reads as <see cref="UsageKind.Other"/>.</summary>
-    public static UsageKind Usage(string value) => UsageOrNull(value) ?? UsageKind.Other;
+    /// <summary>An unknown or missing value reads as <see cref="UsageKind.Unknown"/>.</summary>
+    public static UsageKind Usage(string value) => UsageOrNull(value) ?? UsageKind.Unknown;
 
     /// <summary>
     /// TryParse also accepts numeric strings such as "7", so IsDefined rejects numbers that name no

@@ -112,7 +112,7 @@ internal sealed class QuotaLedger
         // Round up: a 0.5 s clip still occupies one full unit of reserved quota.
         var seconds = Math.Max(1, (long) Math.Ceiling(audioSeconds));
 
-        return _database.Run(db =>
+        return _database.Run<(Reservation?, ApiFailure?, QuotaSnapshot)>(db =>
         {
             Cleanup(db, now);
 

@@ -126,7 +126,7 @@ public sealed class AccessGate
     /// <summary>
     /// Loopback callers are never blocked; this matches Count, which never records them.
     /// </summary>
-    private bool IsBlocked(HttpContext context) =>
+    internal bool IsBlocked(HttpContext context) =>
         !RequestAuthenticator.IsLoopback(context)
         && _limiter.IsExhausted("authfail:" + Api.ClientAddress(context), MaxFailuresPerMinute, Window);
 
@@ -134,7 +134,7 @@ public sealed class AccessGate
     /// Returns the given failure unchanged, so a call can record the failure and reply in one
     /// expression.
     /// </summary>
-    private IResult Count(HttpContext context, IResult failure)
+    internal IResult Count(HttpContext context, IResult failure)
     {
         if (!RequestAuthenticator.IsLoopback(context))
         {

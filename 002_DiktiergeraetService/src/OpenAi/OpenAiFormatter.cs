@@ -41,7 +41,7 @@ public sealed class OpenAiFormatter : IFormatter
         // A reply that passes the status and refusal checks but does not deserialize into
         // ModelOutput is reported as an invalid response, never returned partially.
         var parsed = ContractJson.TryDeserialize<ModelOutput>(outputText)
-            ?? throw new ProviderException(ProviderFailure.InvalidResponse, "Die Formatierungsantwort entspricht nicht dem Schema.");
+            ?? throw new ProviderException(ProviderFailure.InvalidOutput, "Die Formatierungsantwort entspricht nicht dem Schema.");
 
         return new FormatterOutput(parsed.FormattedText, parsed.Context, parsed.Confidence, parsed.WarningCodes);
     }
@@ -128,7 +128,7 @@ public sealed class OpenAiFormatter : IFormatter
     {
         if (root.ValueKind != JsonValueKind.Object)
         {
-            throw new ProviderException(ProviderFailure.InvalidResponse, "Unerwartete Formatierungsantwort.");
+            throw new ProviderException(ProviderFailure.InvalidOutput, "Unerwartete Formatierungsantwort.");
         }
 
         // A missing or non-string status is not treated as a failure; only an explicit value other
@@ -138,7 +138,7 @@ public sealed class OpenAiFormatter : IFormatter
             && status.ValueKind == JsonValueKind.String
             && status.GetString() != "completed")
         {
-            throw new ProviderException(ProviderFailure.InvalidResponse, "Die Formatierung wurde nicht abgeschlossen.");
+            throw new ProviderException(ProviderFailure.InvalidOutput, "Die Formatierung wurde nicht abgeschlossen.");
         }
 
         if (root.TryGetProperty("output", out var output) && output.ValueKind == JsonValueKind.Array)
@@ -168,7 +168,7 @@ public sealed class OpenAiFormatter : IFormatter
                     if (partType == "refusal")
                     {
                         // Refusals dürfen nicht wie leere Formatierung behandelt werden (TDD §9.1).
-                        throw new ProviderException(ProviderFailure.InvalidResponse, "Das Modell hat die Formatierung verweigert.");
+                        throw new ProviderException(ProviderFailure.InvalidOutput, "Das Modell hat die Formatierung verweigert.");
                     }
 
                     if (partType == "output_text"
@@ -186,7 +186,7 @@ public sealed class OpenAiFormatter : IFormatter
 
         // Reached when no message contains an output_text string, including an absent or empty
         // output array.
-        throw new ProviderException(ProviderFailure.InvalidResponse, "Die Formatierungsantwort enthält keinen Text.");
+        throw new ProviderException(ProviderFailure.InvalidOutput, "Die Formatierungsantwort enthält keinen Text.");
     }
 
     // Modellausgabe — nur die modellseitigen Felder; raw_transcript und format_prompt_version

@@ -2,8 +2,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
-using Diktiergeraet.Service.Configuration;
-
 namespace Diktiergeraet.Service.Pipeline;
 
 /// <summary>Die Texte, die über OpenAI an das Modell gehen, und das persönliche Wörterbuch.</summary>

@@ -1,8 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 
-using Diktiergeraet.Service.Configuration;
-
 namespace Diktiergeraet.Service.Security;
 
 /// <summary>Die einzige Stelle, an der der OpenAI-Schlüssel gehandhabt wird.</summary>

@@ -1,8 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 
-using Diktiergeraet.Service.Configuration;
-
 namespace Diktiergeraet.Service.Security;
 
 /// <summary>Das Kennwort, mit dem sich der lokale Anzeiger anmeldet. Es liegt im Datenverzeichnis des Dienstes; im Speicher wird nur sein Fingerabdruck gehalten.</summary>

@@ -2,8 +2,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
-using Diktiergeraet.Service.Configuration;
-
 namespace Diktiergeraet.Service.Security;
 
 /// <summary>Das TLS-Zertifikat des Backends, selbst signiert und geschützt im Datenverzeichnis abgelegt.</summary>

@@ -85,24 +85,24 @@ internal sealed class ClipboardInserter : ITextInserter, IDisposable
         // Held modifiers from the dictation shortcut would otherwise combine with the pasted
         // Ctrl+V or the typed characters.
         if (!await WaitForModifiersReleasedAsync())
-            return new InsertOutcome(false, InsertBlockReason.ModifierPressed);
+            return new InsertOutcome(false, InsertBlockReason.InsertFailed);
 
         // Checked before the clipboard is touched, so a moved focus costs nothing.
         if (GetForegroundWindow() != target.WindowHandle)
-            return new InsertOutcome(false, InsertBlockReason.FocusChanged);
+            return new InsertOutcome(false, InsertBlockReason.TargetChanged);
 
         // Line breaks and tabs are control characters, so multi-line text is never typed.
         var typable = IsTypable(text) && target.IsTextInput && !target.IsReadOnly;
 
         // The user chose typing over the clipboard.
-        if (typable && _method() == InsertMethod.Typing)
+        if (typable && _method() == InsertMethod.TypeSingleLine)
             return await TypeAsync(target, text);
 
         // Taken before Offer empties the clipboard. The user's contents are never replaced without
         // a backup.
         var backup = ClipboardBackup.TryCapture(_window.Handle);
         if (backup is null)
-            return typable ? await TypeAsync(target, text) : new InsertOutcome(false, InsertBlockReason.Failed);
+            return typable ? await TypeAsync(target, text) : new InsertOutcome(false, InsertBlockReason.ClipboardUnavailable);
 
         // Per-insertion state. WndProc reads and sets these while the offer is live.
         _backup = backup;
@@ -116,25 +116,25 @@ internal sealed class ClipboardInserter : ITextInserter, IDisposable
         try
         {
             if (!Offer(text))
-                return new InsertOutcome(false, InsertBlockReason.Failed);
+                return new InsertOutcome(false, InsertBlockReason.ClipboardUnavailable);
 
             // A little room for clipboard monitors (history, cloud sync, paste
             // managers) to notice the offer; moving the focus meanwhile cancels.
             await Task.Delay(MonitorSettle);
 
             if (GetForegroundWindow() != target.WindowHandle)
-                return new InsertOutcome(false, InsertBlockReason.FocusChanged);
+                return new InsertOutcome(false, InsertBlockReason.TargetChanged);
 
             // Now that the shortcut has ended, a modifier still physically
             // down can only belong to the user: a key held while Ctrl is
             // pressed turns the paste into something else.
             if (AnyModifierDown())
-                return new InsertOutcome(false, InsertBlockReason.ModifierPressed);
+                return new InsertOutcome(false, InsertBlockReason.InsertFailed);
 
             // Another process took the clipboard meanwhile: pasting now would
             // insert its contents instead of the dictated text.
             if (GetClipboardOwner() != _window.Handle)
-                return new InsertOutcome(false, InsertBlockReason.Failed);
+                return new InsertOutcome(false, InsertBlockReason.ClipboardUnavailable);
 
             // Set before the keys go out, so a render caused by the paste counts as the target's.
             // Renders before this count as other.
@@ -144,7 +144,7 @@ internal sealed class ClipboardInserter : ITextInserter, IDisposable
 
             // SendInput reports fewer than four events when the input was blocked.
             if (!SendPaste())
-                return new InsertOutcome(false, InsertBlockReason.ModifierPressed);
+                return new InsertOutcome(false, InsertBlockReason.InsertFailed);
 
             // Polls every 15 ms for at most 3 s, about 200 rounds.
             while (sentAt.Elapsed < ConsumeTimeout)
@@ -168,7 +168,7 @@ internal sealed class ClipboardInserter : ITextInserter, IDisposable
             }
 
             // No read within 3 s counts as a failure, and the finally restores the clipboard.
-            return new InsertOutcome(false, InsertBlockReason.ModifierPressed);
+            return new InsertOutcome(false, InsertBlockReason.InsertFailed);
         }
         finally
         {
@@ -258,18 +258,10 @@ internal sealed class ClipboardInserter : ITextInserter, IDisposable
                 break;
 
             case WM_DESTROYCLIPBOARD:
-                // The offer is being dropped: if this window still owns the
-                // clipboard, leave it empty so the dictated text cannot be
-                // pasted later.
-                if (ClipboardAccess.Open(_window.Handle))
-                {
-                    if (GetClipboardOwner() == _window.Handle)
-                        EmptyClipboard();
-
-                    CloseClipboard();
-                }
-
-                // Marked handled whether or not the clipboard could be opened.
+                // The offer is being dropped, by another program or by this one's own Offer or
+                // restore, which still hold the clipboard open: forgetting the text is enough for
+                // it not to be pasted later.
+                _offeredText = null;
                 handled = true;
                 break;
         }
@@ -323,10 +315,10 @@ internal sealed class ClipboardInserter : ITextInserter, IDisposable
         var offset = 0;
         while (offset < text.Length)
         {
-            // Before the first character, a focus change is reported as FocusChanged. Later, the
-            // typed part stays and ModifierPressed is reported.
+            // Before the first character, a focus change is reported as TargetChanged. Later, the
+            // typed part stays and InsertFailed is reported.
             if (GetForegroundWindow() != target.WindowHandle)
-                return new InsertOutcome(false, offset == 0 ? InsertBlockReason.FocusChanged : InsertBlockReason.ModifierPressed);
+                return new InsertOutcome(false, offset == 0 ? InsertBlockReason.TargetChanged : InsertBlockReason.InsertFailed);
 
             // A surrogate pair goes out in one call, so a focus check never splits it, and an
             // emoji gives 2 units and 4 events. A lone high surrogate at the end goes alone.
@@ -339,7 +331,7 @@ internal sealed class ClipboardInserter : ITextInserter, IDisposable
             }
 
             if (SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<INPUT>()) != inputs.Length)
-                return new InsertOutcome(false, InsertBlockReason.ModifierPressed);
+                return new InsertOutcome(false, InsertBlockReason.InsertFailed);
 
             offset += length;
             // At 40 ms per step, 1,000 characters take at least 40 s.

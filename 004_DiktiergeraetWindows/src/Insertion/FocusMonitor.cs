@@ -134,8 +134,8 @@ internal sealed class FocusMonitor : IDisposable
 		if (thread.Join(TimeSpan.FromSeconds(2))) stop.Dispose();
 		// Reset after stopping so a stopped monitor claims no target; a probe still in flight from
 		// RefreshAsync can overwrite this.
-		_current = FocusTargetKind.NotSuitableTextField;
-		_lastExternal = FocusTargetKind.NotSuitableTextField;
+		_current = FocusTargetKind.NotWritable;
+		_lastExternal = FocusTargetKind.NotWritable;
 	}
 
 	/// <summary>
@@ -233,7 +233,7 @@ internal sealed class FocusMonitor : IDisposable
 		var (kind, external) = Probe();
 		// At most 1 + Rechecks probes: with 2 rechecks of 300 ms, a settle waits up to about 600
 		// ms before accepting an unsuitable external reading.
-		for (var attempt = 0; attempt < Rechecks && external && kind == FocusTargetKind.NotSuitableTextField; attempt++)
+		for (var attempt = 0; attempt < Rechecks && external && kind == FocusTargetKind.NotWritable; attempt++)
 		{
 			// Stopping cuts the wait short, so Stop's two-second join is not held up by rechecks.
 			if (stop.WaitHandle.WaitOne(RecheckMilliseconds)) break;
@@ -252,7 +252,7 @@ internal sealed class FocusMonitor : IDisposable
 		_diagnosis = result.Diagnosis;
 		// Uncertain, read-only, disabled or unnamed readings are not blamed on the application, so
 		// a refusal names only one that was live and still rejected.
-		if (external && kind == FocusTargetKind.NotSuitableTextField && !result.Traits.AcceptsText
+		if (external && kind == FocusTargetKind.NotWritable && !result.Traits.AcceptsText
 			&& !result.Traits.IsUncertain && !result.Traits.IsReadOnly
 			&& result.Traits.IsEnabled && result.ProcessName.Length > 0)
 		{

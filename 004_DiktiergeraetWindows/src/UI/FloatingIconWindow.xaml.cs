@@ -75,7 +75,7 @@ public partial class FloatingIconWindow : Window
         _savePositions = savePositions;
 
         InitializeComponent();
-        SetState(QuickAccessState.Ready);
+        SetState(QuickAccessState.Aus);
     }
 
     /// <summary>A left-click on the icon that was not a drag.</summary>
@@ -138,13 +138,13 @@ public partial class FloatingIconWindow : Window
 
         var (line, solid, brush) = state switch
         {
-            QuickAccessState.Ready => (MicrophoneOff as Geometry, null as Geometry, "BarMuted"),
-            QuickAccessState.NoField => (NoField as Geometry, null as Geometry, "BarMuted"),
-            QuickAccessState.Listening => (Microphone as Geometry, null as Geometry, "Accent"),
-            QuickAccessState.Transcribing => (null as Geometry, RecordDot as Geometry, "Danger"),
-            QuickAccessState.Locked => (LockShackle as Geometry, LockBody as Geometry, "Danger"),
-            QuickAccessState.Busy => (null as Geometry, BusyDots as Geometry, "Accent"),
-            QuickAccessState.Warning => (WarningFrame as Geometry, WarningDot as Geometry, "Warning"),
+            QuickAccessState.Aus => (MicrophoneOff as Geometry, null as Geometry, "BarMuted"),
+            QuickAccessState.KeinTextfeld => (NoField as Geometry, null as Geometry, "BarMuted"),
+            QuickAccessState.Bereit => (Microphone as Geometry, null as Geometry, "Accent"),
+            QuickAccessState.Aufnahme => (null as Geometry, RecordDot as Geometry, "Danger"),
+            QuickAccessState.Eingerastet => (LockShackle as Geometry, LockBody as Geometry, "Danger"),
+            QuickAccessState.Verarbeitung => (null as Geometry, BusyDots as Geometry, "Accent"),
+            QuickAccessState.Fehler => (WarningFrame as Geometry, WarningDot as Geometry, "Warning"),
             _ => throw new ArgumentOutOfRangeException(nameof(state)),
         };
 
@@ -155,7 +155,7 @@ public partial class FloatingIconWindow : Window
         GlyphSolid.Data = solid;
         GlyphSolid.SetResourceReference(Shape.FillProperty, brush);
 
-        var pulsing = state is QuickAccessState.Transcribing or QuickAccessState.Locked;
+        var pulsing = state is QuickAccessState.Aufnahme or QuickAccessState.Eingerastet;
         // Clearing the animation first is needed before Opacity can be set; while an animation
         // holds the property, a plain local value would not show.
         Ring.BeginAnimation(OpacityProperty, null);

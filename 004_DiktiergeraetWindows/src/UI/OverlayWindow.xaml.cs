@@ -50,7 +50,7 @@ public partial class OverlayWindow : Window
     public OverlayWindow()
     {
         InitializeComponent();
-        SetSize(BarSize.Md);
+        SetSize(BarSize.Normal);
 
         _tick.Tick += (_, _) => OnTick();
         _noticeTimer.Tick += (_, _) => HideNotice();

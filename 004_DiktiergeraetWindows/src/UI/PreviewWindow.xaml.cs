@@ -31,8 +31,9 @@ public partial class PreviewWindow : Window
         TextBox.Visibility = hasText ? Visibility.Visible : Visibility.Collapsed;
         CopyButton.Visibility = hasText ? Visibility.Visible : Visibility.Collapsed;
         RetryButton.Visibility = content.CanRetry ? Visibility.Visible : Visibility.Collapsed;
-        // Only the two real actions get a button, a leftover `None` keeps the window an informational dialog.
-        _action = content.Action is PreviewAction.Send or PreviewAction.Replace ? content.Action : PreviewAction.None;
+        // Retry and Copy have buttons of their own; the actions that lead elsewhere get this one, and
+        // `None` keeps the window an informational dialog.
+        _action = content.Action is PreviewAction.SignIn or PreviewAction.ViewAccount or PreviewAction.OpenSettings ? content.Action : PreviewAction.None;
         ActionButton.Content = DictationMessages.ActionLabel(_action);
         ActionButton.Visibility = _action == PreviewAction.None ? Visibility.Collapsed : Visibility.Visible;
         // Without text there is nothing to discard unless the recording can be retried.
@@ -42,14 +43,14 @@ public partial class PreviewWindow : Window
         _stored = content.Stored && content.CanRetry;
         LaterButton.Visibility = _stored ? Visibility.Visible : Visibility.Collapsed;
         HintText.Text = _stored
-            ? (_action == PreviewAction.Replace
+            ? (_action == PreviewAction.SignIn
                 ? "Die Aufnahme ist verschlüsselt auf diesem PC gespeichert, höchstens 24 Stunden. Nach dem Anmelden sendet „Erneut versuchen“ sie noch einmal. "
                 : "Die Aufnahme ist verschlüsselt auf diesem PC gespeichert, höchstens 24 Stunden. „Erneut versuchen“ sendet sie sofort noch einmal. ")
               + "Mit „Später“ verarbeitet Lorrenia sie automatisch, sobald es wieder geht, und meldet sich – eingefügt wird dann nichts von selbst. „Verwerfen“ löscht sie."
             : content.Stored
                 ? "Die Aufnahme bleibt verschlüsselt auf diesem PC gespeichert und wird höchstens 24 Stunden ab der Aufnahme verwendet. Löschen: Symbol im Infobereich → „Ausstehende Aufnahmen“."
                 : content.CanRetry
-                    ? _action == PreviewAction.Replace
+                    ? _action == PreviewAction.SignIn
                         ? "Die Aufnahme liegt nur im Arbeitsspeicher und wird nach spätestens 10 Minuten gelöscht. Nach dem Anmelden sendet „Erneut versuchen“ sie noch einmal, „Verwerfen“ löscht sie."
                         : "Die Aufnahme liegt nur im Arbeitsspeicher und wird nach spätestens 10 Minuten gelöscht. „Erneut versuchen“ sendet sie noch einmal, „Verwerfen“ löscht sie."
                     : hasText
@@ -90,8 +91,9 @@ public partial class PreviewWindow : Window
     private void OnActionClick(object sender, RoutedEventArgs e)
     {
         var action = _action;
-        // Only Send closes before handing over; Replace leaves the window open for the handler.
-        if (action == PreviewAction.Send) Close();
+        // Signing in leaves the window open, so the recording can be sent again afterwards; the
+        // other actions close it before handing over.
+        if (action != PreviewAction.SignIn) Close();
         ActionRequested?.Invoke(action);
     }
 

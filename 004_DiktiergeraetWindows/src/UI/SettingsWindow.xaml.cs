@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -58,8 +59,8 @@ internal partial class SettingsWindow : Window
 
         // Each item's Tag carries the enum value. Select and OnSettingChanged match on Tag, never
         // on the displayed text, so labels can change freely.
-        AddItem(ActivationBox, "Strg + Windows halten (Leertaste rastet ein)", ActivationMode.HoldKeys);
-        AddItem(ActivationBox, "Tastenkombination (starten und abschließen)", ActivationMode.Toggle);
+        AddItem(ActivationBox, "Strg + Windows halten (Leertaste rastet ein)", ActivationMode.HoldCtrlWin);
+        AddItem(ActivationBox, "Tastenkombination (starten und abschließen)", ActivationMode.Hotkey);
         AddItem(LatchBox, "Leertaste", LatchKey.Space);
         AddItem(LatchBox, "Umschalttaste", LatchKey.Shift);
         AddItem(LatchBox, "Aus – nicht einrasten", LatchKey.None);
@@ -67,9 +68,9 @@ internal partial class SettingsWindow : Window
         AddItem(ModeBox, "Privat – locker, Dialekt bleibt erhalten", ModeOverride.Private);
         AddItem(ModeBox, "Geschäftlich – Standarddeutsch", ModeOverride.Business);
         AddItem(ModeBox, "Technisch – Fachbegriffe und Aufgaben", ModeOverride.Technical);
-        AddItem(ModeBox, "Wortgetreu – möglichst unverändert", ModeOverride.Verbatim);
-        AddItem(InsertMethodBox, "Geschützte Zwischenablage (empfohlen)", InsertMethod.ClipboardPreferred);
-        AddItem(InsertMethodBox, "Einzeilige Texte direkt tippen, ohne Zwischenablage", InsertMethod.TypeShortText);
+        AddItem(ModeBox, "Wortgetreu – möglichst unverändert", ModeOverride.Literal);
+        AddItem(InsertMethodBox, "Geschützte Zwischenablage (empfohlen)", InsertMethod.Clipboard);
+        AddItem(InsertMethodBox, "Einzeilige Texte direkt tippen, ohne Zwischenablage", InsertMethod.TypeSingleLine);
         AddItem(BarSizeBox, "Kompakt", BarSize.Compact);
         AddItem(BarSizeBox, "Normal", BarSize.Normal);
 
@@ -247,7 +248,7 @@ internal partial class SettingsWindow : Window
     private void ShowActivation()
     {
         var settings = _host.Settings;
-        var hold = settings.Activation == ActivationMode.HoldKeys;
+        var hold = settings.Activation == ActivationMode.HoldCtrlWin;
         var lock_ = settings.LatchKey switch
         {
             LatchKey.Space => "Die Leertaste rastet die Aufnahme währenddessen ein",
@@ -282,7 +283,7 @@ internal partial class SettingsWindow : Window
     private void ShowHotkey()
     {
         HotkeyBox.Text = UiText.DisplayHotkey(_host.Settings.Hotkey);
-        if (_host.Settings.Activation == ActivationMode.HoldKeys)
+        if (_host.Settings.Activation == ActivationMode.HoldCtrlWin)
         {
             // In hold mode, an error is shown only while dictation is enabled and the keyboard
             // hook failed. A disabled program reports no problem.
@@ -488,7 +489,7 @@ internal partial class SettingsWindow : Window
         {
             Activation = (ActivationBox.SelectedItem as ComboBoxItem)?.Tag is ActivationMode activation
                 ? activation
-                : ActivationMode.HoldKeys,
+                : ActivationMode.HoldCtrlWin,
             LatchKey = (LatchBox.SelectedItem as ComboBoxItem)?.Tag is LatchKey latch ? latch : LatchKey.Space,
             ShowFloatingIcon = FloatingIconBox.IsChecked == true,
             MaskWindowsKey = MaskWindowsKeyBox.IsChecked == true,
@@ -496,7 +497,7 @@ internal partial class SettingsWindow : Window
             Microphone = (MicrophoneBox.SelectedItem as ComboBoxItem)?.Tag as string ?? "",
             InsertMethod = (InsertMethodBox.SelectedItem as ComboBoxItem)?.Tag is InsertMethod insertMethod
                 ? insertMethod
-                : InsertMethod.ClipboardPreferred,
+                : InsertMethod.Clipboard,
             BarSize = (BarSizeBox.SelectedItem as ComboBoxItem)?.Tag is BarSize barSize
                 ? barSize
                 : BarSize.Normal,
@@ -653,7 +654,7 @@ internal partial class SettingsWindow : Window
         var modifiers = HotkeyModifiers.None;
         if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
         {
-            modifiers |= HotkeyModifiers.Ctrl;
+            modifiers |= HotkeyModifiers.Control;
         }
         if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))
         {

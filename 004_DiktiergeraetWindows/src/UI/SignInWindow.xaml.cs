@@ -61,7 +61,7 @@ namespace Diktiergeraet.Windows.UI
         /// Null config counts as open: until the service has answered, registering stays offered.
         /// </summary>
         private bool RegistrationClosed
-            => _config?.Registration is RegistrationMode.Maintenance or RegistrationMode.Closed;
+            => _config?.Registration is RegistrationMode.Closed;
 
         private void ShowStatus(string text, bool error)
         {

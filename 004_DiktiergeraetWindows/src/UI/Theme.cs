@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using Diktiergeraet.Core.Client;
 using Diktiergeraet.Windows.Native;
@@ -63,6 +64,14 @@ namespace Diktiergeraet.Windows.UI
                 brush.Freeze();
                 application.Resources[name] = brush;
             }
+            // Check boxes and radio buttons take their label colour from the system theme, not
+            // from the window; in dark mode it would be dark text on the dark surface.
+            foreach (var type in new[] { typeof(System.Windows.Controls.CheckBox), typeof(System.Windows.Controls.RadioButton) })
+            {
+                var style = new System.Windows.Style(type);
+                style.Setters.Add(new System.Windows.Setter(System.Windows.Controls.Control.ForegroundProperty, new System.Windows.DynamicResourceExtension("WindowText")));
+                application.Resources[type] = style;
+            }
             foreach (WpfWindow window in application.Windows)
             {
                 ApplyTitleBar(window);
@@ -75,6 +84,9 @@ namespace Diktiergeraet.Windows.UI
         /// </summary>
         public static void Attach(WpfWindow window)
         {
+            // The palette's surface under the palette's text, so light text never stands on white.
+            window.SetResourceReference(WpfWindow.BackgroundProperty, "WindowSurface");
+            window.SetResourceReference(WpfWindow.ForegroundProperty, "WindowText");
             window.SourceInitialized += (_, _) => ApplyTitleBar(window);
         }
 

@@ -1,0 +1,190 @@
+using System.Diagnostics;
+using Diktiergeraet.Contracts;
+using Diktiergeraet.Core.Pipeline;
+using Diktiergeraet.Service.Accounts;
+using Diktiergeraet.Service.OpenAi;
+using Diktiergeraet.Service.Pipeline;
+using Diktiergeraet.Service.Security;
+using Diktiergeraet.Service.Usage;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+
+namespace Diktiergeraet.Service.Http;
+
+/// <summary>
+/// Die Pfade des Dienstes: Lebenszeichen, Zustand, Diktat und seine Stufe, im persönlichen
+/// Betrieb der OpenAI-Schlüssel. Kopplung und Konten hängen sich hier ein.
+/// </summary>
+public static partial class Endpoints
+{
+    /// <summary>Die Version aus dem Build (Major.Minor.Patch).</summary>
+    public static string ServiceVersion { get; } = typeof(Endpoints).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
+
+    static readonly TimeSpan Minute = TimeSpan.FromMinutes(1);
+
+    /// <summary>Obergrenze für den Rumpf der Schlüssel-Route.</summary>
+    const int MaxKeyBodyBytes = 4 * 1024;
+
+    /// <summary>Die Modell-Liste kostet nichts; länger als das wartet das Einstellungsfenster nicht.</summary>
+    static readonly TimeSpan KeyCheckTimeout = TimeSpan.FromSeconds(15);
+
+    public static void Map(WebApplication app)
+    {
+        // Ohne Anmeldung: sagt nur, dass der Dienst läuft, und in welcher Version.
+        app.MapGet("/api/v1/health", () => Api.Json(new HealthResponse("ok", ServiceVersion)));
+
+        app.MapGet("/api/v1/status", (HttpContext context, AccessGate gate, StatusReporter status) =>
+            gate.RequireLocal(context) ?? Api.Json(status.Current()));
+
+        app.MapPost("/api/v1/dictations", DictateAsync);
+
+        app.MapGet("/api/v1/dictations/{clientSessionId}/phase", (string clientSessionId, HttpContext context,
+                                                                 AccessGate gate, RequestLimiter limiter, PhaseBoard phases) =>
+        {
+            var (caller, rejection) = gate.Require(context);
+            if (rejection is not null) return rejection;
+            if (clientSessionId.Length > DictationPhases.MaxSessionIdLength)
+                return Api.Error(400, ErrorCodes.InvalidRequest, "Die Sitzungskennung ist zu lang.");
+            // Der Client fragt während eines Diktats etwa alle 400 ms; das Kontingent gilt je Aufrufer.
+            if (!limiter.TryAcquire($"phase:{caller!.Kind}:{caller.Id}", DictationPhases.RequestsPerMinute, Minute))
+                return Api.Fail(ApiFailure.RateLimited(limiter.SecondsUntilReset(Minute)));
+            return Api.Json(new DictationPhaseResponse(phases.Phase(caller, clientSessionId)));
+        });
+
+        MapOpenAiKey(app);
+    }
+
+    /// <summary>
+    /// Ein Diktat: Aufrufer prüfen, Hochladung lesen und prüfen, Last und Tagesgrenze begrenzen,
+    /// dann erkennen und formatieren. Die Stufen stehen auf der <see cref="PhaseBoard"/>, die
+    /// Schrittzeiten gehen an den <see cref="LatencyRecorder"/> und in <c>Server-Timing</c>.
+    /// </summary>
+    static async Task<IResult> DictateAsync(HttpContext context, AccessGate gate, RequestLimiter limiter,
+        ServiceSettings settings, LoadGate load, AudioBudget budget, PhaseBoard phases, IProviderFactory providers,
+        PipelineOptions options, LatencyRecorder latency, ILoggerFactory loggers)
+    {
+        var clock = Stopwatch.StartNew();
+        var (caller, rejection) = gate.Require(context);
+        if (rejection is not null) return rejection;
+        if (!limiter.TryAcquire($"dictation:{caller!.Kind}:{caller.Id}", settings.DictationsPerMinute, Minute))
+            return Api.Fail(ApiFailure.RateLimited(limiter.SecondsUntilReset(Minute)));
+
+        DictationMetadata metadata;
+        List<ReadOnlyMemory<byte>> segments;
+        double seconds;
+        try
+        {
+            (string json, segments) = await DictationUpload.ReadAsync(context.Request, options, context.RequestAborted);
+            metadata = ContractJson.TryDeserialize<DictationMetadata>(json)
+                ?? throw new DictationRequestException(ErrorCodes.InvalidRequest, "Die Metadaten sind ungültig.");
+            seconds = DictationPipeline.ValidateSegments(metadata, segments, options);
+        }
+        catch (DictationRequestException ex)
+        {
+            return Api.Error(ex.ErrorCode == ErrorCodes.PayloadTooLarge ? 413 : 400, ex.ErrorCode, ex.Message);
+        }
+        catch (InvalidDataException)
+        {
+            return Api.Error(400, ErrorCodes.InvalidRequest, "Der Upload ist beschädigt.");
+        }
+        long uploadMs = clock.ElapsedMilliseconds;
+
+        using var slot = await load.EnterAsync(context.RequestAborted);
+        if (slot is null)
+            return Api.Fail(new ApiFailure(503, ErrorCodes.ServerOverloaded,
+                "Der Dienst ist gerade ausgelastet. Bitte gleich noch einmal versuchen.", LoadGate.RetryAfterSeconds));
+        long queueMs = clock.ElapsedMilliseconds - uploadMs;
+
+        switch (budget.TryReserve(seconds))
+        {
+            case BudgetCheck.DailyLimitReached:
+                return Api.Error(429, ErrorCodes.BudgetExceeded, "Die Tagesgrenze für Diktate ist erreicht. Morgen geht es weiter.");
+            case BudgetCheck.MonthlyLimitReached:
+                return Api.Error(429, ErrorCodes.BudgetExceeded, "Die Monatsgrenze für Diktate ist erreicht.");
+        }
+
+        using var phase = phases.Begin(caller, metadata.ClientSessionId);
+        var done = false;
+        try
+        {
+            var (transcriber, formatter) = providers.Create();
+            var outcome = await new DictationPipeline(transcriber, formatter, options)
+                .RunAsync(metadata, segments, context.RequestAborted, phase.Enter);
+            var sample = new LatencySample(queueMs, uploadMs, outcome.Metrics.TranscribeMilliseconds,
+                (transcriber as IFirstByteTiming)?.FirstByteMilliseconds, outcome.Metrics.FormatMilliseconds,
+                clock.ElapsedMilliseconds);
+            latency.Record(seconds, sample);
+            done = true;
+            return new WithHeaders(Api.Json(outcome.Result), ("Server-Timing", sample.ToServerTiming()));
+        }
+        catch (ProviderException ex)
+        {
+            loggers.CreateLogger("Diktiergeraet.Service.Http.Endpoints")
+                .LogWarning("Diktat fehlgeschlagen: {Failure} (HTTP {Status})", ex.Failure, ex.StatusCode);
+            return ex.Failure switch
+            {
+                ProviderFailure.RateLimited => Api.Fail(new ApiFailure(503, ErrorCodes.SpeechServiceBusy,
+                    "Die Spracherkennung ist gerade ausgelastet. Bitte gleich noch einmal versuchen.", LoadGate.RetryAfterSeconds)),
+                ProviderFailure.Timeout => Api.Error(504, ErrorCodes.UpstreamTimeout, "Die Spracherkennung hat nicht rechtzeitig geantwortet."),
+                ProviderFailure.Auth => Api.Error(502, ErrorCodes.UpstreamAuth, "Der OpenAI-Schlüssel fehlt oder wurde abgelehnt."),
+                _ => Api.Error(502, ErrorCodes.UpstreamUnavailable, "Die Spracherkennung ist gerade nicht verfügbar."),
+            };
+        }
+        finally
+        {
+            // Nicht diktierter Ton zählt nicht gegen die Grenzen.
+            if (!done) budget.Refund(seconds);
+        }
+    }
+
+    /// <summary>Der OpenAI-Schlüssel im persönlichen Betrieb: hinterlegen, löschen, prüfen.</summary>
+    static void MapOpenAiKey(WebApplication app)
+    {
+        app.MapPut("/api/v1/openai-key", async (HttpContext context, AccessGate gate, KeyVault vault, StatusReporter status) =>
+        {
+            if (gate.RequireLocal(context) is { } denied) return denied;
+            var request = await Api.ReadJsonAsync<ApiKeyRequest>(context.Request, MaxKeyBodyBytes, context.RequestAborted);
+            if (request?.ApiKey is not { } key || !KeyVault.LooksLikeApiKey(key))
+                return Api.Error(400, ErrorCodes.InvalidRequest, "Das sieht nicht wie ein OpenAI-Schlüssel aus.");
+            if (!vault.CanStore)
+                return Api.Error(409, "KEY_STORE_UNAVAILABLE",
+                    "Auf diesem System kann der Schlüssel nicht verschlüsselt gespeichert werden. Bitte OPENAI_API_KEY in der Umgebung oder in der .env-Datei setzen.");
+            vault.Store(key);
+            return Api.Json(status.Current());
+        });
+
+        app.MapDelete("/api/v1/openai-key", (HttpContext context, AccessGate gate, KeyVault vault, StatusReporter status) =>
+        {
+            if (gate.RequireLocal(context) is { } denied) return denied;
+            vault.Delete();
+            return Api.Json(status.Current());
+        });
+
+        app.MapPost("/api/v1/openai-key/check", async (HttpContext context, AccessGate gate, IProviderFactory providers,
+                                                      KeyVault vault, ServiceSettings settings, OpenAiHttpClient http) =>
+        {
+            if (gate.RequireLocal(context) is { } denied) return denied;
+            if (providers.Mode == "mock")
+                return Api.Json(new KeyCheckResponse("MOCK", "Der Dienst läuft mit dem Mock-Anbieter; ein OpenAI-Schlüssel wird nicht gebraucht."));
+            if (vault.GetKey() is not { } key)
+                return Api.Json(new KeyCheckResponse("MISSING", "Es ist kein OpenAI-Schlüssel hinterlegt."));
+            try
+            {
+                // Die Modell-Liste kostet nichts und verlangt einen gültigen Schlüssel.
+                using var _ = await OpenAiHttp.SendAsync(http.Client,
+                    new HttpRequestMessage(HttpMethod.Get, settings.OpenAiBaseUrl + "/v1/models"), key, KeyCheckTimeout,
+                    context.RequestAborted);
+                return Api.Json(new KeyCheckResponse("OK", "OpenAI hat den Schlüssel angenommen."));
+            }
+            catch (ProviderException ex) when (ex.Failure == ProviderFailure.Auth)
+            {
+                return Api.Json(new KeyCheckResponse("REJECTED", "OpenAI hat den Schlüssel abgelehnt. Bitte den Schlüssel prüfen."));
+            }
+            catch (ProviderException ex)
+            {
+                return Api.Json(new KeyCheckResponse("UNAVAILABLE", "Die Prüfung ist nicht gelungen: " + ex.Message));
+            }
+        });
+    }
+}
