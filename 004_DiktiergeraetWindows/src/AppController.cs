@@ -1248,11 +1248,13 @@ internal sealed class AppController : ISettingsHost, IDisposable
             case PreviewAction.SignIn:
                 ShowSignIn();
                 break;
-            // OpenSettings from the preview leads to the account window, not to the settings
-            // window.
             case PreviewAction.ViewAccount:
-            case PreviewAction.OpenSettings:
                 ShowAccount();
+                break;
+            // OpenSettings from the preview leads to the settings' account page, where the
+            // OpenAI key is kept.
+            case PreviewAction.OpenSettings:
+                ShowSettings(SettingsSection.Account);
                 break;
         }
     }

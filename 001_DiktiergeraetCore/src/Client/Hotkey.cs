@@ -24,9 +24,9 @@ public sealed record Hotkey(HotkeyModifiers Modifiers, int VirtualKey, string Ke
         _ => NamedKeys.GetValueOrDefault(virtualKey),
     };
 
-    public static bool TryParse(string? text, out Hotkey hotkey)
+    public static bool TryParse(string? text, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out Hotkey? hotkey)
     {
-        hotkey = null!;
+        hotkey = null;
         var parts = (text ?? "").Split('+', StringSplitOptions.TrimEntries);
         var modifiers = HotkeyModifiers.None;
         foreach (var part in parts[..^1])

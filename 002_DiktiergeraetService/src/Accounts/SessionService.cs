@@ -80,7 +80,7 @@ internal sealed class SessionService
     }
 
     /// <summary>Maps bearers to (account, device). The current token matches, and so does the previous one while <c>previous_valid_until</c> is in the future. Unknown, expired and replaced tokens are all denied the same way.</summary>
-    public SessionAuth Authenticate(string bearer)
+    public SessionAuth Authenticate(string? bearer)
     {
         // A null or unprefixed bearer is denied before any hashing or database access, with the
         // same answer as an unknown token.

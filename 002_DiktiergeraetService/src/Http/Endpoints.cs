@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using Diktiergeraet.Contracts;
 using Diktiergeraet.Core.Pipeline;
 using Diktiergeraet.Service.Accounts;
@@ -53,6 +54,9 @@ public static partial class Endpoints
         });
 
         MapOpenAiKey(app);
+        MapPairing(app);
+        // Konten, Sitzungen, Einladungen und Verwaltung gibt es nur im Serverbetrieb.
+        if (app.Services.GetRequiredService<ServiceSettings>().IsServerMode) AccountEndpoints.Map(app);
     }
 
     /// <summary>
@@ -84,7 +88,7 @@ public static partial class Endpoints
         {
             return Api.Error(ex.ErrorCode == ErrorCodes.PayloadTooLarge ? 413 : 400, ex.ErrorCode, ex.Message);
         }
-        catch (InvalidDataException)
+        catch (Exception ex) when (ex is InvalidDataException or IOException)
         {
             return Api.Error(400, ErrorCodes.InvalidRequest, "Der Upload ist beschädigt.");
         }
@@ -105,9 +109,24 @@ public static partial class Endpoints
         }
 
         using var phase = phases.Begin(caller, metadata.ClientSessionId);
+        // Im Serverbetrieb zählt das Minutenguthaben des Kontos: vorher reservieren, danach abbuchen oder freigeben.
+        var ledger = settings.IsServerMode ? context.RequestServices.GetRequiredService<QuotaLedger>() : null;
+        Reservation? reservation = null;
+        var error = ErrorCodes.InternalError;
         var done = false;
         try
         {
+            if (ledger is not null)
+            {
+                var (reserved, refused, quota) = ledger.Reserve(caller.Id, metadata.ClientSessionId, seconds,
+                    QuotaLedger.AudioHash(segments), metadata.Platform, context.Request.Headers[QuotaHeaders.AppVersion].ToString());
+                if (refused is not null)
+                {
+                    ledger.CountError(refused.Code);
+                    return refused.Status == 402 ? WithQuota(Api.Fail(refused), quota) : Api.Fail(refused);
+                }
+                reservation = reserved;
+            }
             var (transcriber, formatter) = providers.Create();
             var outcome = await new DictationPipeline(transcriber, formatter, options)
                 .RunAsync(metadata, segments, context.RequestAborted, phase.Enter);
@@ -116,26 +135,47 @@ public static partial class Endpoints
                 clock.ElapsedMilliseconds);
             latency.Record(seconds, sample);
             done = true;
-            return new WithHeaders(Api.Json(outcome.Result), ("Server-Timing", sample.ToServerTiming()));
+            IResult answer = new WithHeaders(Api.Json(outcome.Result), ("Server-Timing", sample.ToServerTiming()));
+            return reservation is null ? answer : WithQuota(answer, ledger!.Commit(reservation, clock.ElapsedMilliseconds));
         }
         catch (ProviderException ex)
         {
             loggers.CreateLogger("Diktiergeraet.Service.Http.Endpoints")
                 .LogWarning("Diktat fehlgeschlagen: {Failure} (HTTP {Status})", ex.Failure, ex.StatusCode);
-            return ex.Failure switch
+            var failure = ex.Failure switch
             {
-                ProviderFailure.RateLimited => Api.Fail(new ApiFailure(503, ErrorCodes.SpeechServiceBusy,
-                    "Die Spracherkennung ist gerade ausgelastet. Bitte gleich noch einmal versuchen.", LoadGate.RetryAfterSeconds)),
-                ProviderFailure.Timeout => Api.Error(504, ErrorCodes.UpstreamTimeout, "Die Spracherkennung hat nicht rechtzeitig geantwortet."),
-                ProviderFailure.Auth => Api.Error(502, ErrorCodes.UpstreamAuth, "Der OpenAI-Schlüssel fehlt oder wurde abgelehnt."),
-                _ => Api.Error(502, ErrorCodes.UpstreamUnavailable, "Die Spracherkennung ist gerade nicht verfügbar."),
+                ProviderFailure.RateLimited => new ApiFailure(503, ErrorCodes.SpeechServiceBusy,
+                    "Die Spracherkennung ist gerade ausgelastet. Bitte gleich noch einmal versuchen.", LoadGate.RetryAfterSeconds),
+                ProviderFailure.Timeout => new ApiFailure(504, ErrorCodes.UpstreamTimeout, "Die Spracherkennung hat nicht rechtzeitig geantwortet."),
+                ProviderFailure.Auth => new ApiFailure(502, ErrorCodes.UpstreamAuth, "Der OpenAI-Schlüssel fehlt oder wurde abgelehnt."),
+                _ => new ApiFailure(502, ErrorCodes.UpstreamUnavailable, "Die Spracherkennung ist gerade nicht verfügbar."),
             };
+            error = failure.Code;
+            return Api.Fail(failure);
         }
         finally
         {
             // Nicht diktierter Ton zählt nicht gegen die Grenzen.
             if (!done) budget.Refund(seconds);
+            if (!done && reservation is not null)
+            {
+                ledger!.Release(reservation, error);
+                ledger.CountError(error);
+            }
         }
+    }
+
+    /// <summary>Die Zähler des Minutenguthabens (<see cref="QuotaHeaders"/>), wie der AccountClient sie liest.</summary>
+    static IResult WithQuota(IResult inner, QuotaSnapshot quota)
+    {
+        var headers = new List<(string, string)>
+        {
+            (QuotaHeaders.GrantedSeconds, quota.GrantedSeconds.ToString(CultureInfo.InvariantCulture)),
+            (QuotaHeaders.RemainingSeconds, quota.RemainingSeconds.ToString(CultureInfo.InvariantCulture)),
+        };
+        if (quota.WarningMinutes is { } minutes)
+            headers.Add((QuotaHeaders.WarningMinutes, minutes.ToString(CultureInfo.InvariantCulture)));
+        return new WithHeaders(inner, [.. headers]);
     }
 
     /// <summary>Der OpenAI-Schlüssel im persönlichen Betrieb: hinterlegen, löschen, prüfen.</summary>

@@ -6,7 +6,7 @@ using Diktiergeraet.Service.Usage;
 namespace Diktiergeraet.Service.Http;
 
 /// <summary>
-/// Betriebszustand für /v1/status. Wird pro Aufruf neu gelesen — der Status ist
+/// Betriebszustand für /api/v1/status. Wird pro Aufruf neu gelesen — der Status ist
 /// kein Schnappschuss vom Start, sondern zeigt, was der Dienst jetzt kann.
 /// </summary>
 public sealed class StatusReporter(ServiceSettings settings, KeyVault vault, IProviderFactory providers, PromptAssets assets, AudioBudget budget)

@@ -50,10 +50,12 @@ public sealed class RunningService : IDisposable
         {
             var cert = Path.Combine(dataDirectory, "server-cert.cer");
             var tokenFile = Path.Combine(dataDirectory, "local-client.token");
-            if (File.Exists(cert) && File.Exists(tokenFile))
+            // Im Serverbetrieb gibt es keinen lokalen Token.
+            var server = env.GetValueOrDefault("DICTATION_MODE") == "server";
+            if (File.Exists(cert) && (server || File.Exists(tokenFile)))
             {
-                var token = File.ReadAllText(tokenFile).Trim();
-                var http = Pinned(cert, baseUrl, token);
+                var token = server ? "" : File.ReadAllText(tokenFile).Trim();
+                var http = Pinned(cert, baseUrl, server ? null : token);
                 try
                 {
                     if (http.GetAsync("/api/v1/health").Result.IsSuccessStatusCode)
