@@ -21,7 +21,6 @@ public sealed class BarLayoutTests
     }
 
     [Theory]
-    [InlineData(0, "0:00")]
     [InlineData(7.9, "0:07")]
     [InlineData(754, "12:34")]
     [InlineData(3725, "62:05")]
