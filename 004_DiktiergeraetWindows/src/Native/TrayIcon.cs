@@ -44,7 +44,6 @@ internal sealed class TrayIcon : IDisposable
         SetLastDictation(false);
         SetPending([]);
         _icon.ContextMenuStrip = _menu;
-        _icon.DoubleClick += (_, _) => SettingsRequested?.Invoke();
         _icon.Icon = IconFor(QuickAccessState.Aus);
         _icon.Text = "Diktiergerät";
         _icon.Visible = true;

@@ -46,7 +46,7 @@ public partial class PreviewWindow : Window
             ? (_action == PreviewAction.SignIn
                 ? "Die Aufnahme ist verschlüsselt auf diesem PC gespeichert, höchstens 24 Stunden. Nach dem Anmelden sendet „Erneut versuchen“ sie noch einmal. "
                 : "Die Aufnahme ist verschlüsselt auf diesem PC gespeichert, höchstens 24 Stunden. „Erneut versuchen“ sendet sie sofort noch einmal. ")
-              + "Mit „Später“ verarbeitet Lorrenia sie automatisch, sobald es wieder geht, und meldet sich – eingefügt wird dann nichts von selbst. „Verwerfen“ löscht sie."
+              + "Mit „Später“ verarbeitet das Programm sie automatisch, sobald es wieder geht, und meldet sich – eingefügt wird dann nichts von selbst. „Verwerfen“ löscht sie."
             : content.Stored
                 ? "Die Aufnahme bleibt verschlüsselt auf diesem PC gespeichert und wird höchstens 24 Stunden ab der Aufnahme verwendet. Löschen: Symbol im Infobereich → „Ausstehende Aufnahmen“."
                 : content.CanRetry
@@ -91,9 +91,9 @@ public partial class PreviewWindow : Window
     private void OnActionClick(object sender, RoutedEventArgs e)
     {
         var action = _action;
-        // Signing in leaves the window open, so the recording can be sent again afterwards; the
-        // other actions close it before handing over.
-        if (action != PreviewAction.SignIn) Close();
+        // Signing in or fixing the key in the settings leaves the window open, so the recording can
+        // be sent again afterwards; the account view closes it before handing over.
+        if (action == PreviewAction.ViewAccount) Close();
         ActionRequested?.Invoke(action);
     }
 
