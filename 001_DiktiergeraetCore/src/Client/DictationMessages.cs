@@ -22,7 +22,7 @@ public static class DictationMessages
     /// <summary>
     /// Maps a failure onto the operating states of the contract: quota → account, expired
     /// sign-in → sign in, transient states → retry with the recording kept. A rejected request
-    /// (4xx) is final; no answer at all or a server fault (5xx) can be repeated.
+    /// (4xx) is final; "later" (409, 429), no answer at all or a server fault (5xx) can be repeated.
     /// </summary>
     public static ErrorPresentation ForBackendError(string errorCode, string message, bool accountMode,
         int? statusCode, bool networkAvailable)
@@ -40,7 +40,7 @@ public static class DictationMessages
                 ? new(text, PreviewAction.SignIn, CanRetry: true)
                 : new(message, PreviewAction.OpenSettings, CanRetry: true),
             null when errorCode == ErrorCodes.UpstreamAuth => new(text, PreviewAction.OpenSettings, CanRetry: true),
-            null when statusCode is >= 400 and < 500 => new(text),
+            null when statusCode is >= 400 and < 500 and not (409 or 429) => new(text),
             _ => new(text, PreviewAction.Retry, CanRetry: true),
         };
     }

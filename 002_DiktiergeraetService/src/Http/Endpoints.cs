@@ -88,7 +88,8 @@ public static partial class Endpoints
         {
             return Api.Error(ex.ErrorCode == ErrorCodes.PayloadTooLarge ? 413 : 400, ex.ErrorCode, ex.Message);
         }
-        catch (Exception ex) when (ex is InvalidDataException or IOException)
+        // Kestrels 413 (BadHttpRequestException ist eine IOException) geht an den Handler in dictation-service.cs.
+        catch (Exception ex) when (ex is InvalidDataException or IOException and not BadHttpRequestException { StatusCode: 413 })
         {
             return Api.Error(400, ErrorCodes.InvalidRequest, "Der Upload ist beschädigt.");
         }

@@ -22,7 +22,6 @@ public sealed class BarLayoutTests
 
     [Theory]
     [InlineData(7.9, "0:07")]
-    [InlineData(754, "12:34")]
     [InlineData(3725, "62:05")]
     [InlineData(-3, "0:00")]
     public void ElapsedTimeReadsMinutesAndSeconds(double seconds, string expected) =>

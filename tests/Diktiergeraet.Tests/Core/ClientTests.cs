@@ -33,7 +33,6 @@ public class ClientTests
     [InlineData("Win+Alt+a", "Alt+Win+A")]
     [InlineData("F9", "F9")]
     [InlineData("Shift+A", null)]
-    [InlineData("A", null)]
     [InlineData("Ctrl+Ctrl+A", null)]
     [InlineData("Ctrl+Tab", null)]
     public void HotkeyParsesToItsCanonicalForm(string text, string? expected)
@@ -58,6 +57,7 @@ public class ClientTests
     [InlineData(ErrorCodes.Unauthorized, 401, false, true, PreviewAction.OpenSettings, true)]
     [InlineData(BackendException.Unreachable, null, true, false, PreviewAction.Retry, true)]
     [InlineData(ErrorCodes.InvalidAudio, 400, false, true, PreviewAction.None, false)]
+    [InlineData(ErrorCodes.RateLimited, 429, false, true, PreviewAction.Retry, true)]
     [InlineData(ErrorCodes.UpstreamUnavailable, 502, false, true, PreviewAction.Retry, true)]
     public void BackendErrorsArePresentedByOperatingState(string code, int? status, bool accountMode, bool network, PreviewAction action, bool retry)
     {

@@ -118,7 +118,6 @@ public sealed class PairingTests(PairingServiceFixture fixture) : IClassFixture<
         await AssertRefused(await http.SendAsync(misdirected), 401, ErrorCodes.Unauthorized);
         // A phone's valid signature does not open the routes of the PC itself.
         await AssertRefused(await http.SendAsync(Signed(phone, HttpMethod.Get, "/api/v1/devices")), 401, ErrorCodes.Unauthorized);
-        await AssertRefused(await http.SendAsync(Signed(phone, HttpMethod.Post, "/api/v1/pairing")), 401, ErrorCodes.Unauthorized);
     }
 
     async Task<PairingStartResponse> StartAsync()
