@@ -22,13 +22,13 @@ public static class DotEnv
             Path.Combine(dataDirectory, ".env"),
         };
         // Repo convention is ONE .env at the repository root, not one per app. From a dev build the
-        // app runs deep inside bin/, so walk up until the solution file to find it.
+        // app runs deep inside bin/, so walk up until the solution file beside it to find it.
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
         // At most eight levels up, so a build outside any checkout stops at the filesystem root or
         // depth limit without finding the repository .env.
         for (var depth = 0; depth < 8 && directory is not null; depth++, directory = directory.Parent)
         {
-            if (File.Exists(Path.Combine(directory.FullName, "src", "Diktiergeraet.slnx")))
+            if (File.Exists(Path.Combine(directory.FullName, "Diktiergeraet.slnx")))
             {
                 candidates.Add(Path.Combine(directory.FullName, ".env"));
                 break;

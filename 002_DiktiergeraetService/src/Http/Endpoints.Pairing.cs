@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using Diktiergeraet.Contracts;
 using Diktiergeraet.Service.Accounts;
 using Diktiergeraet.Service.Security;
@@ -15,6 +18,18 @@ public static partial class Endpoints
     /// <summary>Obergrenze für den Rumpf einer Kopplungsanfrage.</summary>
     const int MaxPairingBodyBytes = 4 * 1024;
 
+    /// <summary>https://Adresse:Port für jede IPv4-Adresse der aktiven Netzwerkschnittstellen außer Loopback.</summary>
+    static List<string> LanUrls(int port) =>
+    [
+        .. NetworkInterface.GetAllNetworkInterfaces()
+            .Where(nic => nic.OperationalStatus == OperationalStatus.Up)
+            .SelectMany(nic => nic.GetIPProperties().UnicastAddresses)
+            .Select(unicast => unicast.Address)
+            .Where(address => address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(address))
+            .Select(address => $"https://{address}:{port}")
+            .Distinct(),
+    ];
+
     static void MapPairing(WebApplication app)
     {
         app.MapPost("/api/v1/pairing", (HttpContext context, AccessGate gate, PairingService pairing,
@@ -22,9 +37,12 @@ public static partial class Endpoints
         {
             if (gate.RequireLocal(context) is { } denied) return denied;
             var (code, expiresAt) = pairing.Start();
-            // Ohne DICTATION_PUBLIC_URLS bleibt nur die gebundene Adresse; der Client warnt, wenn sie
-            // nur auf diesem PC erreichbar ist.
-            IReadOnlyList<string> urls = settings.PublicUrls.Count > 0 ? settings.PublicUrls : [settings.BindUrl];
+            // Ohne DICTATION_PUBLIC_URLS die IPv4-Adressen dieses PCs im Heimnetz, ohne Netzfreigabe
+            // (oder ohne solche Adresse) die gebundene; der Client warnt, wenn sie nur auf diesem PC
+            // erreichbar ist.
+            IReadOnlyList<string> urls = settings.PublicUrls.Count > 0 ? settings.PublicUrls
+                : settings.LanEnabled && LanUrls(settings.GetBindUri().Port) is { Count: > 0 } lan ? lan
+                : [settings.BindUrl];
             var fingerprint = certificate.Sha256Hex;
             var uri = $"diktiergeraet://pair?code={code}&cert={fingerprint}"
                 + string.Concat(urls.Select(url => "&url=" + Uri.EscapeDataString(url)));

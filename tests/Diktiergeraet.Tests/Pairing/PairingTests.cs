@@ -1,16 +1,20 @@
 using System.Globalization;
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Diktiergeraet.Contracts;
 using Diktiergeraet.Core.Client;
 using Diktiergeraet.Tests.Service;
+using Xunit.Abstractions;
 
 namespace Diktiergeraet.Tests.Pairing;
 
 /// <summary>
 /// One personal-mode service with a public address for phones. It listens on 127.0.0.1 only:
-/// the pairing routes behave the same with DICTATION_LAN_ENABLED, which only widens the binding.
+/// DICTATION_LAN_ENABLED widens the binding and, without public addresses, hands out this PC's
+/// own (PairingAddressTests); the routes behave the same.
 /// </summary>
 public sealed class PairingServiceFixture : IDisposable
 {
@@ -159,5 +163,30 @@ public sealed class PairingTests(PairingServiceFixture fixture) : IClassFixture<
             Assert.Equal(status, (int)response.StatusCode);
             Assert.Equal(code, ContractJson.TryDeserialize<ErrorResponse>(await response.Content.ReadAsStringAsync())?.ErrorCode);
         }
+    }
+}
+
+public sealed class PairingAddressTests(ITestOutputHelper output)
+{
+    [Fact]
+    public async Task WithHomeNetworkAccessAndNoPublicUrlsTheCodeCarriesThisMachinesAddresses()
+    {
+        using var service = RunningService.Start(new() { ["DICTATION_LAN_ENABLED"] = "true" });
+        using var backend = new BackendClient(service.BaseUrl, service.DataDirectory);
+        var start = await backend.StartPairingAsync(CancellationToken.None);
+
+        var port = service.BaseUrl.Port;
+        var expected = NetworkInterface.GetAllNetworkInterfaces()
+            .Where(nic => nic.OperationalStatus == OperationalStatus.Up)
+            .SelectMany(nic => nic.GetIPProperties().UnicastAddresses)
+            .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a.Address))
+            .Select(a => $"https://{a.Address}:{port}").Distinct().Order().ToList();
+        if (expected.Count == 0)
+        {
+            output.WriteLine("This machine has no non-loopback IPv4 address on an interface that is up: checking the fallback to the bound URL.");
+            expected = [service.BaseUrl.ToString().TrimEnd('/')];
+        }
+        Assert.Equal(expected, start.ServerUrls.Order());
+        Assert.All(expected, url => Assert.Contains("&url=" + Uri.EscapeDataString(url), start.PairingUri));
     }
 }

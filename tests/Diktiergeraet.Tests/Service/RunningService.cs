@@ -13,6 +13,7 @@ namespace Diktiergeraet.Tests.Service;
 /// The built service (Diktiergeraet.Service.dll beside the tests) as a real process: a fresh
 /// data directory, a free port on 127.0.0.1, the given environment (defaults: personal mode,
 /// mock provider). Start returns once /api/v1/health answers; Dispose kills the process.
+/// A null value removes the variable; dll may name a copy of the service elsewhere.
 /// </summary>
 public sealed class RunningService : IDisposable
 {
@@ -29,7 +30,7 @@ public sealed class RunningService : IDisposable
     RunningService(Process process, StringBuilder output, Uri baseUrl, string dataDirectory, string token, HttpClient http)
         => (_process, _output, BaseUrl, DataDirectory, Token, Http) = (process, output, baseUrl, dataDirectory, token, http);
 
-    public static RunningService Start(Dictionary<string, string?>? environment = null)
+    public static RunningService Start(Dictionary<string, string?>? environment = null, string dll = "Diktiergeraet.Service.dll")
     {
         var dataDirectory = Directory.CreateTempSubdirectory("dikt-").FullName;
         var baseUrl = new Uri($"https://127.0.0.1:{FreePort()}");
@@ -43,7 +44,7 @@ public sealed class RunningService : IDisposable
         };
         foreach (var (key, value) in environment ?? new()) env[key] = value;
         var output = new StringBuilder();
-        var process = Launch("Diktiergeraet.Service.dll", [], env, output);
+        var process = Launch(dll, [], env, output);
 
         var deadline = DateTime.UtcNow.AddSeconds(60);
         while (DateTime.UtcNow < deadline && !process.HasExited)
