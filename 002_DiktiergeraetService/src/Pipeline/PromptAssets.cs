@@ -76,6 +76,6 @@ public sealed partial class PromptAssets
     /// <summary>
     /// The version must end in a digit, so "v1." captures only "v1".
     /// </summary>
-    [GeneratedRegex(@"^#\s*(FORMATTER_SYSTEM_DE\s+v[0-9.]+[0-9])", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"^#\s*(FORMATTER_SYSTEM_DE\s+v[0-9.]*[0-9])", RegexOptions.CultureInvariant)]
     private static partial Regex TitleVersion();
 }
