@@ -260,7 +260,16 @@ public sealed class AccountClient : IDictationBackend, IDictationPhases, IDispos
       // A server rejection is not a user action, so SignedOutByUser reads false after this drop.
       SignedOutByUser = false;
       _session = null;
-      _store.Clear();
+      // As in Replace, a store that cannot clear degrades to SessionPersisted instead of escaping.
+      try
+      {
+        _store.Clear();
+        SessionPersisted = true;
+      }
+      catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or CryptographicException or PlatformNotSupportedException)
+      {
+        SessionPersisted = false;
+      }
     }
     SessionChanged?.Invoke();
   }

@@ -241,10 +241,11 @@ public sealed class AccountMonitor
 			_account = account;
 			_quota = state ?? _quota;
 			_online = true;
+			// Saved under the lock, so the file gets the quotas and a sign-out's delete in the
+			// order the state got them; Changed is raised outside so handlers never run while
+			// holding it.
+			if (state is not null) _cache.Save(state);
 		}
-		// Saving and raising Changed happen outside the lock so disk I/O and handlers never run
-		// while holding it.
-		if (state is not null) _cache.Save(state);
 		Changed?.Invoke();
 	}
 
@@ -255,8 +256,8 @@ public sealed class AccountMonitor
 		{
 			_quota = state;
 			_online = true;
+			_cache.Save(state);
 		}
-		_cache.Save(state);
 		Changed?.Invoke();
 		// The warning is raised after the state is stored and Changed has fired, so listeners that
 		// re-read the quota already see the reported value.
@@ -280,8 +281,8 @@ public sealed class AccountMonitor
 			_account = null;
 			_quota = null;
 			_online = false;
+			_cache.Delete();
 		}
-		_cache.Delete();
 		Changed?.Invoke();
 	}
 }

@@ -128,7 +128,8 @@ public sealed class DictationController
         var target = _probe.CaptureAsync(null);
         if (!Machine.TryFire(DictationTrigger.Start)) return;
         var session = Machine.SessionId;
-        _target = target;
+        // A failed capture counts as no known target, as for a probe that found nothing.
+        _target = target.ContinueWith(t => t.IsCompletedSuccessfully ? t.Result : null, TaskScheduler.Default);
         try
         {
             _recorder.Start();

@@ -515,7 +515,9 @@ public sealed class PendingQueue : IPendingRecordings, IDisposable
             if (_nextAttempt is { } attempt && attempt < due && _entries.Values.Any(e => e.State == PendingState.Waiting && !e.Held))
                 due = attempt;
             var wait = due - _options.TimeProvider.GetUtcNow();
-            _timer = _options.TimeProvider.CreateTimer(_ => Kick(), null,
+            // The timer's kick keeps the retry pause; an expiry due within it is still dropped, and
+            // the next timer set.
+            _timer = _options.TimeProvider.CreateTimer(_ => { PurgeExpired(); Kick(force: false); ScheduleTimer(); }, null,
                 wait > TimeSpan.Zero ? wait : TimeSpan.FromSeconds(1), Timeout.InfiniteTimeSpan);
         }
     }

@@ -73,6 +73,12 @@ public static partial class GermanNumbers
             // below-thousand parse.
             multiplier = multiplierValue * 1000;
             w = w[(tausendIndex + "tausend".Length)..];
+            // As after "hundert", a linking "und" is dropped, so "tausendundeins" reads as 1001.
+            if (w.StartsWith("und", StringComparison.Ordinal) && w.Length > 3)
+            {
+                w = w[3..];
+            }
+
             if (w.Length == 0)
             {
                 value = multiplier;

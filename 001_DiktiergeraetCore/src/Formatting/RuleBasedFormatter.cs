@@ -16,7 +16,7 @@ public sealed partial class RuleBasedFormatter
     /// Handles "X, nein, nicht X, Y": the repeated word must equal the first one (\k&lt;old&gt;);
     /// everything up to the next sentence mark after the second comma becomes the replacement.
     /// </summary>
-    [GeneratedRegex(@"(?<prep>\b(?:am|um|im|bis|ab|für|auf|in|mit)\s+)?\b(?<old>[\p{L}\d]+)\b(?<mid>[^,.;!?]*),?\s+nein,?\s+nicht\s+\k<old>\s*,\s*(?<new>[^.;!?]+)", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"(?<prep>\b(?:am|um|im|bis|ab|für|auf|in|mit)\s+)?\b(?<old>[\p{L}\d]+)\b(?<mid>[^,.;!?]*),?\s+nein,?\s+nicht\s+\k<old>\s*,\s*(?<new>[^,.;!?]+)", RegexOptions.IgnoreCase)]
     private static partial Regex CorrectionWithRepeat();
     /// <summary>
     /// Handles the short form "X, nein, Y" with one word or a decimal number on each side; a second
@@ -194,7 +194,7 @@ public sealed partial class RuleBasedFormatter
         if (end.Success)
         {
             var name = end.Groups["name"].Value.Trim();
-            closing = end.Groups["close"].Value + (name.Length > 0 ? "\n" + name : "");
+            closing = CapitalizeFirst(end.Groups["close"].Value) + (name.Length > 0 ? "\n" + name : "");
             text = end.Groups["body"].Value.Trim();
         }
 

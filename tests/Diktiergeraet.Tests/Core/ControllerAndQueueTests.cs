@@ -39,8 +39,10 @@ public class DictationControllerTests
 
     private sealed class Probe : ITargetProbe
     {
+        public bool Fails { get; set; }
         public Task<TargetSnapshot?> CaptureAsync(TargetSnapshot? reference = null)
-            => Task.FromResult<TargetSnapshot?>(new TargetSnapshot(1, 2, 3, "notepad", false, false, false));
+            => Fails ? Task.FromException<TargetSnapshot?>(new InvalidOperationException("Fokus nicht lesbar"))
+                : Task.FromResult<TargetSnapshot?>(new TargetSnapshot(1, 2, 3, "notepad", false, false, false));
         public bool WindowExists(TargetSnapshot target) => true;
         public Task<bool> TryRefocusAsync(TargetSnapshot target) => Task.FromResult(true);
         public string SourceAppHint(TargetSnapshot? target) => "NOTEPAD";
@@ -58,6 +60,7 @@ public class DictationControllerTests
     }
 
     private readonly Recorder _recorder = new();
+    private readonly Probe _probe = new();
     private readonly Inserter _inserter = new();
     private readonly FakeTimeProvider _time = new();
     private readonly List<DictationNotice> _notices = [];
@@ -66,7 +69,7 @@ public class DictationControllerTests
     {
         // Timer callbacks then run inline, as on a host without a UI context.
         SynchronizationContext.SetSynchronizationContext(null);
-        var controller = new DictationController(_recorder, new Probe(), _inserter, () => backend,
+        var controller = new DictationController(_recorder, _probe, _inserter, () => backend,
             new DictationControllerOptions { TimeProvider = _time, AccountMode = () => accountMode });
         controller.Notice += _notices.Add;
         return controller;
@@ -106,6 +109,12 @@ public class DictationControllerTests
         Assert.Equal(("Hallo Welt.", PreviewAction.Copy, false), (controller.Preview!.Text, controller.Preview.Action, controller.Preview.CanRetry));
         controller.ClosePreview();
         Assert.Equal(DictationState.Idle, controller.Machine.State);
+
+        // A failed focus capture counts as no target: the text still reaches the preview.
+        _probe.Fails = true;
+        controller = Controller(new ScriptedBackend(ScriptedBackend.Result("Ohne Ziel.")));
+        await Dictate(controller);
+        Assert.Equal((DictationState.Preview, "Ohne Ziel."), (controller.Machine.State, controller.Preview!.Text));
     }
 
     [Fact]

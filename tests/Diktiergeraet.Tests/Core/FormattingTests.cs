@@ -43,6 +43,8 @@ public class FormattingTests
     {
         // A self-correction keeps only the corrected value; an unresolved "nein" asks for a meaning check.
         Assert.Equal("Wir treffen uns am Dienstag.", Format("wir treffen uns am Montag, nein, Dienstag").FormattedText);
+        // Words between the corrected word and "nein" stay in their place before a following clause.
+        Assert.Equal("Ich komme am Dienstag zu dir, wenn es passt.", Format("ich komme am Montag zu dir, nein, nicht Montag, Dienstag, wenn es passt").FormattedText);
         var unresolved = Format("ich komme heute nein morgen vielleicht");
         Assert.Equal((Confidence.Medium, WarningCode.MeaningCheck), (unresolved.Confidence, unresolved.WarningCodes.Single()));
         // Literal mode only capitalises and punctuates; filler alone is an empty transcript.
