@@ -52,12 +52,12 @@ public partial class App
             return;
         }
 
-        // Marking dispatcher exceptions handled keeps the app alive after reporting; errors before
-        // the controller exists are swallowed.
+        // Marking dispatcher exceptions handled keeps the app alive after reporting; an error before
+        // the controller exists ends the process, so no windowless copy keeps the mutex.
         DispatcherUnhandledException += (_, args) =>
         {
             _controller?.ReportUnexpectedError(args.Exception);
-            args.Handled = true;
+            args.Handled = _controller is not null;
         };
         Theme.Start(this);
         _controller = new AppController(this, dataDirectory);

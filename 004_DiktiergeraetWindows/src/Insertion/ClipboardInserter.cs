@@ -84,7 +84,7 @@ internal sealed class ClipboardInserter : ITextInserter, IDisposable
     {
         // Held modifiers from the dictation shortcut would otherwise combine with the pasted
         // Ctrl+V or the typed characters.
-        if (!await WaitForModifiersReleasedAsync())
+        if (!await WaitForModifiersReleasedAsync(cancellationToken))
             return new InsertOutcome(false, InsertBlockReason.InsertFailed);
 
         // Checked before the clipboard is touched, so a moved focus costs nothing.
@@ -96,13 +96,13 @@ internal sealed class ClipboardInserter : ITextInserter, IDisposable
 
         // The user chose typing over the clipboard.
         if (typable && _method() == InsertMethod.TypeSingleLine)
-            return await TypeAsync(target, text);
+            return await TypeAsync(target, text, cancellationToken);
 
         // Taken before Offer empties the clipboard. The user's contents are never replaced without
         // a backup.
         var backup = ClipboardBackup.TryCapture(_window.Handle);
         if (backup is null)
-            return typable ? await TypeAsync(target, text) : new InsertOutcome(false, InsertBlockReason.ClipboardUnavailable);
+            return typable ? await TypeAsync(target, text, cancellationToken) : new InsertOutcome(false, InsertBlockReason.ClipboardUnavailable);
 
         // Per-insertion state. WndProc reads and sets these while the offer is live.
         _backup = backup;
@@ -120,7 +120,7 @@ internal sealed class ClipboardInserter : ITextInserter, IDisposable
 
             // A little room for clipboard monitors (history, cloud sync, paste
             // managers) to notice the offer; moving the focus meanwhile cancels.
-            await Task.Delay(MonitorSettle);
+            await Task.Delay(MonitorSettle, cancellationToken);
 
             if (GetForegroundWindow() != target.WindowHandle)
                 return new InsertOutcome(false, InsertBlockReason.TargetChanged);
@@ -155,7 +155,7 @@ internal sealed class ClipboardInserter : ITextInserter, IDisposable
                 {
                     // Gives the target 150 ms to finish the paste before the clipboard is
                     // replaced.
-                    await Task.Delay(AfterConsume);
+                    await Task.Delay(AfterConsume, cancellationToken);
                     return new InsertOutcome(true, InsertBlockReason.None);
                 }
 
@@ -164,7 +164,7 @@ internal sealed class ClipboardInserter : ITextInserter, IDisposable
                 if (_renderedForOther && sentAt.Elapsed >= UnverifiedDelay)
                     return new InsertOutcome(true, InsertBlockReason.None);
 
-                await Task.Delay(15);
+                await Task.Delay(15, cancellationToken);
             }
 
             // No read within 3 s counts as a failure, and the finally restores the clipboard.
@@ -310,7 +310,7 @@ internal sealed class ClipboardInserter : ITextInserter, IDisposable
     /// after its send call returns. Not transactional — characters already
     /// delivered after the check remain where they are.
     /// </remarks>
-    private static async Task<InsertOutcome> TypeAsync(TargetSnapshot target, string text)
+    private static async Task<InsertOutcome> TypeAsync(TargetSnapshot target, string text, CancellationToken cancellationToken)
     {
         var offset = 0;
         while (offset < text.Length)
@@ -335,7 +335,7 @@ internal sealed class ClipboardInserter : ITextInserter, IDisposable
 
             offset += length;
             // At 40 ms per step, 1,000 characters take at least 40 s.
-            await Task.Delay(TypePause);
+            await Task.Delay(TypePause, cancellationToken);
         }
 
         return new InsertOutcome(true, InsertBlockReason.None);
@@ -360,7 +360,7 @@ internal sealed class ClipboardInserter : ITextInserter, IDisposable
     /// <summary>
     /// Polls every 20 ms and gives up after 2 s, about 100 polls.
     /// </summary>
-    private static async Task<bool> WaitForModifiersReleasedAsync()
+    private static async Task<bool> WaitForModifiersReleasedAsync(CancellationToken cancellationToken)
     {
         var watch = System.Diagnostics.Stopwatch.StartNew();
 
@@ -369,7 +369,7 @@ internal sealed class ClipboardInserter : ITextInserter, IDisposable
             if (watch.Elapsed > ModifierTimeout)
                 return false;
 
-            await Task.Delay(20);
+            await Task.Delay(20, cancellationToken);
         }
 
         return true;

@@ -154,10 +154,10 @@ internal static class AccountUi
         // The source is linked to the closing token, so either the window closing or the 30-second
         // deadline cancels the call. A new source is created for each call, so every call gets its
         // own full 30 seconds.
+        using CancellationTokenSource timeout =
+            CancellationTokenSource.CreateLinkedTokenSource(closing);
         try
         {
-            using CancellationTokenSource timeout =
-                CancellationTokenSource.CreateLinkedTokenSource(closing);
             timeout.CancelAfter(CallTimeout);
             // The action must observe this token; a call that ignores it is not bounded by the
             // deadline.
@@ -175,9 +175,9 @@ internal static class AccountUi
         {
             // A call that stalled past the deadline and never recovered: the screen stops
             // waiting instead of hanging (§4 – never block the user). A window that
-            // closed cancels the same token, so only the deadline — the token itself not
-            // cancelled — reports at all; the window is gone either way.
-            if (!closing.IsCancellationRequested)
+            // closed cancels the same token, so only the deadline — the linked token
+            // cancelled, the closing token not — reports at all; the window is gone either way.
+            if (timeout.IsCancellationRequested && !closing.IsCancellationRequested)
             {
                 // This is reached only when the cancellation came from the deadline: the closing
                 // token is still uncancelled, so the window is still there to show the message.
