@@ -14,7 +14,7 @@ public sealed partial class RuleBasedFormatter
     [GeneratedRegex(@"\s+")] private static partial Regex Whitespace();
     /// <summary>
     /// Handles "X, nein, nicht X, Y": the repeated word must equal the first one (\k&lt;old&gt;);
-    /// everything up to the next sentence mark after the second comma becomes the replacement.
+    /// everything up to the next comma or sentence mark after the second comma becomes the replacement.
     /// </summary>
     [GeneratedRegex(@"(?<prep>\b(?:am|um|im|bis|ab|für|auf|in|mit)\s+)?\b(?<old>[\p{L}\d]+)\b(?<mid>[^,.;!?]*),?\s+nein,?\s+nicht\s+\k<old>\s*,\s*(?<new>[^,.;!?]+)", RegexOptions.IgnoreCase)]
     private static partial Regex CorrectionWithRepeat();
