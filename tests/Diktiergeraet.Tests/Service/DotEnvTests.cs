@@ -13,7 +13,7 @@ public sealed class DotEnvTests
         {
             File.WriteAllText(Path.Combine(root, "Diktiergeraet.slnx"), "<Solution />");
             File.WriteAllText(Path.Combine(root, ".env"), "DICTATION_MAX_DAILY_AUDIO_MINUTES=77\n");
-            var output = Path.Combine(root, "002_DiktiergeraetService", "bin", "Debug", "net10.0");
+            var output = Path.Combine(root, "Diktiergeraet.Service", "bin", "Debug", "net10.0");
             foreach (var file in Directory.EnumerateFiles(AppContext.BaseDirectory, "*", SearchOption.AllDirectories))
             {
                 var target = Path.Combine(output, Path.GetRelativePath(AppContext.BaseDirectory, file));
