@@ -9,9 +9,9 @@ namespace Diktiergeraet.Core.Client;
 /// happen on the caller's context; awaited work resumes in that context via SynchronizationContext,
 /// so no background task ever mutates UI-visible state directly.
 ///
-/// Flow: <see cref="Toggle"/> starts recording and captures the target in parallel (AP2.3). A
+/// Flow: <see cref="Toggle"/> starts recording and captures the target in parallel. A
 /// second toggle (or <see cref="Confirm"/>) stops recording and starts processing: the WAV is
-/// segmented if too long (AP9.1), sent to the backend with a client-generated
+/// segmented if too long, sent to the backend with a client-generated
 /// <c>client_session_id</c> (doubles as the idempotency key), formatted result is evaluated for
 /// insertion. On success the text is inserted; on any failure it's shown in a local preview,
 /// copyable, and the captured target is retained so <see cref="Retry"/> can re-evaluate the insert
@@ -69,14 +69,14 @@ public sealed class DictationController
     private string? _lastDictation;
 
     /// <summary>
-    /// Raised when the processing text changes while the state stays Processing (design AP9.1
-    /// chunks), so the indicator also listens here. Raised on the controller's context.
+    /// Raised when the processing text changes while the state stays Processing
+    /// (chunks), so the indicator also listens here. Raised on the controller's context.
     /// </summary>
     public event Action? ProcessingTextChanged;
 
     /// <summary>
     /// How the backend is phrasing the running dictation, or the generic text to show while the
-    /// phase is unknown (design AP9.1: generic reading never claims an exact count).
+    /// phase is unknown (generic reading never claims an exact count).
     /// </summary>
     public string ProcessingText => Volatile.Read(ref _progress)?.Text ?? PhaseProgress.InitialText(_backend() is IDictationPhases);
 
