@@ -21,8 +21,8 @@ public static class WavSegmenter
         // Keeping search below target makes every cut land strictly after start, so the loop
         // always advances.
         searchSeconds = Math.Clamp(searchSeconds, 1, targetSeconds - 1);
-        var target = targetSeconds * 32_000; // 16 kHz * 2 bytes
-        var search = searchSeconds * 32_000;
+        var target = targetSeconds * Wav.BytesPerSecond; // 16 kHz * 2 bytes
+        var search = searchSeconds * Wav.BytesPerSecond;
         var result = new List<ReadOnlyMemory<byte>>();
         var start = 0;
         // The loop only splits when more than target plus search remains, so the last chunk ends

@@ -195,7 +195,7 @@ public sealed class DictationController
         var pcm = _recorder.Stop();
         // The threshold is in bytes of 16 kHz, 16-bit mono PCM: 2 bytes per sample, so 1.5 s of
         // minimum recording is 1.5 × 16000 × 2 = 48000 bytes.
-        if (pcm.Length < _options.MinimumRecording.TotalSeconds * 16_000 * 2)
+        if (pcm.Length < _options.MinimumRecording.TotalSeconds * Wav.BytesPerSecond)
         {
             // Wipe what was actually spoken (even a few seconds of it) before the buffer is let go,
             // whichever way this recording ends (design §3.14).
@@ -405,7 +405,7 @@ public sealed class DictationController
             var target = await _target;
             // Every segment is wrapped as its own WAV before sending; the segment count goes into
             // the metadata.
-            var segments = WavSegmenter.Split(pcm, 300, 45).Select(s => Wav.FromPcm(s.Span)).ToList();
+            var segments = WavSegmenter.Split(pcm, WavSegmenter.DefaultTargetSeconds, WavSegmenter.DefaultSearchSeconds).Select(s => Wav.FromPcm(s.Span)).ToList();
             var metadata = new DictationMetadata(
                 recording.ClientSessionId,
                 Platform.Windows,
@@ -598,7 +598,7 @@ public sealed class DictationController
             recording.ClientSessionId, Platform.Windows,
             _probe.SourceAppHint(_target.IsCompletedSuccessfully ? _target.Result : null),
             _options.Mode(), _options.Locale,
-            WavSegmenter.Split(recording.Pcm, 300, 45).Count);
+            WavSegmenter.Split(recording.Pcm, WavSegmenter.DefaultTargetSeconds, WavSegmenter.DefaultSearchSeconds).Count);
         recording.Sent = metadata;
         var hold = pending.Hold(new PendingCapture(metadata, recording.Pcm, recording.RecordedAt));
         if (hold == PendingHoldResult.Full)

@@ -331,7 +331,7 @@ public sealed class PendingQueue : IPendingRecordings, IDisposable
             var backend = _backend() ?? throw new BackendException("BACKEND_UNREACHABLE", "Das Backend läuft nicht.", null, null);
             // The recording is split into segments, and each segment is wrapped as WAV before
             // sending.
-            var segments = Diktiergeraet.Core.Audio.WavSegmenter.Split(pcm, 300, 45).Select(s => Diktiergeraet.Core.Audio.Wav.FromPcm(s.Span)).ToList();
+            var segments = Diktiergeraet.Core.Audio.WavSegmenter.Split(pcm, Diktiergeraet.Core.Audio.WavSegmenter.DefaultTargetSeconds, Diktiergeraet.Core.Audio.WavSegmenter.DefaultSearchSeconds).Select(s => Diktiergeraet.Core.Audio.Wav.FromPcm(s.Span)).ToList();
             var metadata = new Diktiergeraet.Contracts.DictationMetadata(meta.ClientSessionId, Diktiergeraet.Contracts.Platform.Windows,
                 meta.SourceAppHint ?? "UNKNOWN", meta.ModeOverride, meta.Locale ?? "de-AT", segments.Count);
             // The service reports the same session as still in progress: wait at most 30 s (2 s
@@ -339,7 +339,7 @@ public sealed class PendingQueue : IPendingRecordings, IDisposable
             for (var repeat = 0; ; repeat++)
             {
                 try { outcome = await backend.DictateAsync(metadata, segments, cancellation); break; }
-                catch (BackendException e) when (e.ErrorCode == "DUPLICATE_REQUEST" && repeat < 5)
+                catch (BackendException e) when (e.ErrorCode == "DUPLICATE_REQUEST" && repeat < DictationController.MaxDuplicateRepeats)
                 {
                     var wait = e.RetryAfter is { } s && s > TimeSpan.Zero ? s : TimeSpan.FromSeconds(2);
                     await Task.Delay(wait < TimeSpan.FromSeconds(30) ? wait : TimeSpan.FromSeconds(30), time, cancellation);
@@ -533,7 +533,7 @@ public sealed class PendingQueue : IPendingRecordings, IDisposable
     private PendingInfo Info(Entry entry) => new(
         entry.Meta.ClientSessionId,
         entry.Meta.RecordedAt,
-        TimeSpan.FromSeconds(entry.Meta.PcmBytes / 32000d),
+        TimeSpan.FromSeconds(entry.Meta.PcmBytes / (double)Diktiergeraet.Core.Audio.Wav.BytesPerSecond),
         entry.State,
         entry.Meta.Attempts,
         entry.Meta.RecordedAt + _options.Retention,
