@@ -158,14 +158,14 @@ public sealed class DictationController
     /// </summary>
     private async Task RejectUnsuitableTargetAsync(Task<TargetSnapshot?> target, long session)
     {
-        TargetSnapshot? target0;
+        TargetSnapshot? snapshot;
         // A failed probe never cancels the recording; the insert decision later handles a missing
         // target.
-        try { target0 = await target; } catch (Exception ex) when (ex is not OutOfMemoryException) { return; }
-        var password = target0 is { IsPassword: true };
+        try { snapshot = await target; } catch (Exception ex) when (ex is not OutOfMemoryException) { return; }
+        var password = snapshot is { IsPassword: true };
         // Privilege and location are judged at insert time; a sudo prompt opened mid-recording
         // should not cost the dictation, only the paste refuses it.
-        var commandLine = target0 is { IsTerminal: true, IsOwnWindow: false }
+        var commandLine = snapshot is { IsTerminal: true, IsOwnWindow: false }
             && !_options.AllowDictationInTerminal();
         // The state check and the session-bound Cancel together ensure a rejection arriving after
         // Confirm or a newer start does nothing.

@@ -154,8 +154,8 @@ public static partial class ContextClassifier
             + (MailHints.Contains(source) ? 1 : 0);
         // Plain "des" is excluded here because DialectDes counts it instead, using context to skip
         // the article before a noun.
-        var weakWords = words.Count(w => w != "des" && StrongDialect.Contains(w));
-        var dialectScore = weakWords + DialectDes().Matches(text).Count;
+        var strongWords = words.Count(w => w != "des" && StrongDialect.Contains(w));
+        var dialectScore = strongWords + DialectDes().Matches(text).Count;
         var weakOnly = words.Count(WeakDialect.Contains);
         var hasChatHint = ChatHints.Contains(source);
         // Business wins before dialect, but without a formal marker any dialect word vetoes it.

@@ -215,7 +215,7 @@ public sealed partial class RuleBasedFormatter
             // Dialect words inside a "wörtlich" or "Zitat" clause are kept, and "des" becomes
             // "das" only at positions the context classifier marked as dialect, since "des" is
             // also a standard genitive article.
-            if (quoted.Any(q => m.Index >= q.Item1 && m.Index < q.Item2) ||
+            if (quoted.Any(q => m.Index >= q.Index && m.Index < q.End) ||
                 !DialectToStandard.TryGetValue(m.Value.ToLowerInvariant(), out var replacement) ||
                 (replacement == "das" && !dialectDes.Contains(m.Index)))
             {

@@ -9,7 +9,7 @@ public static class PushToTalkKeys
         // may be reported either way; every Shift code maps to one kind.
         return virtualKey switch
         {
-            ControlLeftAlias or ControlLeft => PushToTalkKey.LeftControl,
+            ControlLeft or ControlGeneric => PushToTalkKey.LeftControl,
             ControlRight => PushToTalkKey.RightControl,
             WindowsLeft => PushToTalkKey.LeftWindows,
             WindowsRight => PushToTalkKey.RightWindows,
@@ -20,11 +20,11 @@ public static class PushToTalkKeys
     }
 
     /// <summary>
-    /// Despite the name, 162 is the left-side Control code and 17 the generic one; both map to
+    /// 162 is the left-side Control code and 17 the generic one; both map to
     /// LeftControl, so the generic code cannot yield RightControl.
     /// </summary>
-    private const int ControlLeftAlias = 162;
-    private const int ControlLeft = 17;
+    private const int ControlLeft = 162;
+    private const int ControlGeneric = 17;
     private const int ControlRight = 163;
     private const int WindowsLeft = 91;
     private const int WindowsRight = 92;

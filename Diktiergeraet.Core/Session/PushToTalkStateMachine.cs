@@ -119,7 +119,7 @@ public sealed class PushToTalkStateMachine
         {
             var wasCombo = Combo;
             var changed = false;
-            var released = false;
+            var markedHeld = false;
 
             if (controlDown is false && ControlDown)
             {
@@ -140,15 +140,15 @@ public sealed class PushToTalkStateMachine
             if (controlDown == true && !ControlDown)
             {
                 _leftControl = true;
-                released = true;
+                markedHeld = true;
             }
             if (windowsDown == true && !WindowsDown)
             {
                 _leftWindows = true;
-                released = true;
+                markedHeld = true;
             }
 
-            if (released)
+            if (markedHeld)
             {
                 if (_state == PushToTalkState.Bereit)
                     _state = PushToTalkState.WarteAufLoslassen;
@@ -158,7 +158,7 @@ public sealed class PushToTalkStateMachine
 
             // Passing true when a key was only marked held keeps OnComboChanged from reading the
             // marked key as a fresh press.
-            return changed ? OnComboChanged(wasCombo || released) : PushToTalkResult.Nothing;
+            return changed ? OnComboChanged(wasCombo || markedHeld) : PushToTalkResult.Nothing;
         }
     }
 
