@@ -97,17 +97,15 @@ public static class ThemePalettes
     {
         // A registry DWORD usually arrives boxed as int, but long and string forms are accepted
         // too; an unparseable string, null, or any other type falls to light.
-        bool dark = appsUseLightTheme switch
+        // Only an explicit zero means dark; anything else, including a value that failed
+        // to parse, is read as light.
+        return appsUseLightTheme switch
         {
             int i => i == 0,
             long l => l == 0,
             string s => int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) && n == 0,
             _ => false,
         };
-
-        // Only an explicit zero means dark; anything else, including a value that failed
-        // to parse, is read as light.
-        return dark;
     }
 
     /// <summary>
