@@ -23,7 +23,7 @@ using Microsoft.Extensions.Logging.Console;
 Console.OutputEncoding = Encoding.UTF8;
 
 // ---- Sicherung der Kontodaten statt Dienststart. -----------------------------
-if (args.Length != 0 && args[0] == "--backup")
+if (args.Length != 0 && args[0] == AccountBackup.Argument)
 {
     Environment.ExitCode = AccountBackup.Run(ServiceSettings.Load().DataDirectory, args.ElementAtOrDefault(1), Console.Out);
     return;
@@ -139,10 +139,10 @@ if (settings.IsServerMode)
     {
         startup.LogWarning("Kein Mailversand eingerichtet (DICTATION_SMTP_*): Registrieren und Anmelden antworten mit MAIL_UNAVAILABLE.");
     }
-    if (settings.AdminToken.Length < 32)
+    if (settings.AdminToken.Length < Diktiergeraet.Service.Http.AccessGate.MinAdminTokenLength)
     {
         // Admin-Oberfläche ohne Token bleibt zu.
-        startup.LogWarning("Kein DICTATION_ADMIN_TOKEN mit mindestens {Length} Zeichen gesetzt: Die Verwaltungsrouten sind abgeschaltet.", 32);
+        startup.LogWarning("Kein DICTATION_ADMIN_TOKEN mit mindestens {Length} Zeichen gesetzt: Die Verwaltungsrouten sind abgeschaltet.", Diktiergeraet.Service.Http.AccessGate.MinAdminTokenLength);
     }
     app.Use(async (HttpContext context, RequestDelegate next) =>
     {

@@ -17,7 +17,7 @@ public static class AccountBackup
     /// <summary>Gibt die Prozessergebnisnummer zurück: 0 gesichert, 1 fehlgeschlagen, 2 Aufruf falsch.</summary>
     public static int Run(string dataDirectory, string? target, TextWriter output)
     {
-        var source = Path.Combine(dataDirectory, "accounts.db");
+        var source = Path.Combine(dataDirectory, AccountDatabase.FileName);
         // Code 2 means bad usage or a missing source, as opposed to 1 for a failed backup.
         if (string.IsNullOrWhiteSpace(target))
         {

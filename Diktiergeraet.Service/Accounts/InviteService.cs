@@ -22,7 +22,7 @@ internal sealed class InviteService
 
     /// <summary>The answer while invites are not offered.</summary>
     private static readonly InviteInfo Unavailable =
-        new(false, null, null, null, null, "Demnächst verfügbar");
+        new(false, null, null, null, null, ComingSoon);
 
     /// <summary>A user may create this many new codes per 24 hours (the current one doesn't count).</summary>
     public const int NewCodesPerDay = 3;
