@@ -134,7 +134,7 @@ internal sealed class AccountService
         if (throttled is not null) return (null, throttled);
 
         var now = _clock.GetUtcNow();
-        var (query, mailBlocked) = _db.Run<((ChallengeResponse Result, string Mail)?, ApiFailure?)>(db =>
+        var (challenge, mailBlocked) = _db.Run<((ChallengeResponse Result, string Mail)?, ApiFailure?)>(db =>
         {
             PurgeChallenges(db, now);
 
@@ -153,10 +153,10 @@ internal sealed class AccountService
         // The dummy response has the same shape as a real one: a fresh id, now plus ten minutes
         // and the resend wait. The client therefore cannot tell an unknown address apart. Verify
         // later rejects the id because no row exists.
-        if (query is null)
+        if (challenge is null)
             return (new ChallengeResponse(Ids.New("c_"), now + CodeLifetime, ResendAfterSeconds), null);
-        _ = DeliverAsync(email, query.Value.Mail);
-        return (query.Value.Result, null);
+        _ = DeliverAsync(email, challenge.Value.Mail);
+        return (challenge.Value.Result, null);
     }
 
     public (VerifyResponse? Result, ApiFailure? Failure) Verify(VerifyRequest request, string clientAddress)
@@ -184,13 +184,13 @@ internal sealed class AccountService
             {
                 // The stored invite code is passed on; a missing one becomes empty. In Invite
                 // mode an empty code gives INVITE_REQUIRED.
-                var name = challenge.InviteCode ?? "";
+                var invite = challenge.InviteCode ?? "";
                 // The limits are checked again and now counted, because the mode, the daily total
                 // or the invite may have changed during the ten minutes the code is valid.
-                var blocked = CheckNewAccount(db, challenge.Email, name, NetworkKey.Of(clientAddress), now, count: true);
+                var blocked = CheckNewAccount(db, challenge.Email, invite, NetworkKey.Of(clientAddress), now, count: true);
                 if (blocked is not null) return (null, blocked);
 
-                InviteService.CountUse(db, name, now, _settings);
+                InviteService.CountUse(db, invite, now, _settings);
                 _grants.Purge(db, now);
                 var firstHere = _grants.Claim(db, challenge.Email, now);
                 // FreeMinutes is turned into seconds: 30 minutes gives 1800 granted seconds. An
@@ -392,14 +392,14 @@ internal sealed class AccountService
     internal static AccountInfo? Read(Db db, string accountId) => db.Single(
         "SELECT id, name, email, usage, marketing_opt_in, created_at, granted_seconds, used_seconds, warned_minutes, quota_updated_at FROM accounts WHERE id = @id", r =>
         {
-            var freeAmount = r.GetInt64(6);
+            var granted = r.GetInt64(6);
             var used = r.GetInt64(7);
             // The value left is clamped at zero, so using more than granted shows 0, not a
             // negative number. The quota is shown as exhausted when nothing is left.
-            var left = Math.Max(0, freeAmount - used);
+            var left = Math.Max(0, granted - used);
             // Jedes Konto läuft derzeit im Tarif FREE.
             const string plan = "FREE";
-            var quota = new QuotaInfo(plan, freeAmount, used, left, null, null,
+            var quota = new QuotaInfo(plan, granted, used, left, null, null,
                 DbTime.NullableLong(r, 8) is { } warned ? (int)warned : null, left <= 0, DbTime.Instant(r, 9));
 
             return new AccountInfo(r.GetString(0), r.GetString(1), r.GetString(2), DbText.Usage(r.GetString(3)),

@@ -52,7 +52,7 @@ public sealed class ProviderFactory : IProviderFactory
     private readonly KeyVault _keyVault;
     private readonly PromptAssets _assets;
     private readonly OpenAiHttpClient _http;
-    private readonly ILoggerFactory _logger;
+    private readonly ILoggerFactory _loggers;
 
     public ProviderFactory(ServiceSettings settings, KeyVault keyVault, PromptAssets assets,
                            OpenAiHttpClient http, ILoggerFactory loggers)
@@ -61,7 +61,7 @@ public sealed class ProviderFactory : IProviderFactory
         _keyVault = keyVault;
         _assets = assets;
         _http = http;
-        _logger = loggers;
+        _loggers = loggers;
     }
 
     /// <summary>Der wirksame Betriebsmodus: "mock" oder "openai".</summary>
@@ -93,7 +93,7 @@ public sealed class ProviderFactory : IProviderFactory
         };
 
         return (new OpenAiTranscriber(_http.Client, options, key,
-                                      _logger.CreateLogger<OpenAiTranscriber>()),
+                                      _loggers.CreateLogger<OpenAiTranscriber>()),
                 new OpenAiFormatter(_http.Client, options, key));
     }
 }
