@@ -158,7 +158,7 @@ public sealed record ServiceSettings
         string openAiFromEnv = Env("OPENAI_API_KEY");
         // The (int) casts run after clamping and truncate. For example, 2.9 for the invite days
         // becomes 2, and 0.5 concurrent jobs is clamped to 1 first.
-        var settings = new ServiceSettings
+        return new ServiceSettings
         {
             DataDirectory = dataDirectory,
             ConfigDirectory = Path.Combine(AppContext.BaseDirectory, "config"),
@@ -238,7 +238,6 @@ public sealed record ServiceSettings
             SmtpFrom = Env("DICTATION_SMTP_FROM"),
             SmtpStartTls = !IsFalse(Env("DICTATION_SMTP_STARTTLS"))
         };
-        return settings;
     }
 
     /// <summary>
