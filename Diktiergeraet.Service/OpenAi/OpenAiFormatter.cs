@@ -8,7 +8,7 @@ using Diktiergeraet.Core.Pipeline;
 namespace Diktiergeraet.Service.OpenAi;
 
 /// <summary>
-/// Adapter 2 (TDD §7.1): Details-Formatierung über die OpenAI-Responses-API mit strikt
+/// Details-Formatierung über die OpenAI-Responses-API mit strikt
 /// validiertem JSON-Schema (Output-Schema ohne raw_transcript/format_prompt_version).
 /// </summary>
 public sealed class OpenAiFormatter : IFormatter
@@ -96,7 +96,7 @@ public sealed class OpenAiFormatter : IFormatter
         return body;
     }
 
-    // Strikter Schema-Modus-Vertrag (TDD §9/§9.1): jedes Feld explizit mit "required",
+    // Strikter Schema-Modus-Vertrag: jedes Feld explizit mit "required",
     // "additionalProperties": false, "text" statt Object, exakte Enum-Codes.
     private static JsonObject BuildSchema() => new()
     {
@@ -167,7 +167,7 @@ public sealed class OpenAiFormatter : IFormatter
                     // result.
                     if (partType == "refusal")
                     {
-                        // Refusals dürfen nicht wie leere Formatierung behandelt werden (TDD §9.1).
+                        // Refusals dürfen nicht wie leere Formatierung behandelt werden.
                         throw new ProviderException(ProviderFailure.InvalidOutput, "Das Modell hat die Formatierung verweigert.");
                     }
 
@@ -190,7 +190,7 @@ public sealed class OpenAiFormatter : IFormatter
     }
 
     // Modellausgabe — nur die modellseitigen Felder; raw_transcript und format_prompt_version
-    // ergänzt das Backend selbst (TDD §9).
+    // ergänzt das Backend selbst.
     private sealed record ModelOutput(
         string FormattedText,
         DictationContext Context,
