@@ -39,8 +39,7 @@ public partial class FloatingIconWindow : Window
 
     private const uint MONITOR_DEFAULTTOPRIMARY = 1;
 
-    // SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE.
-    private const uint MoveFlags = 0x0001 | 0x0004 | 0x0010;
+    private const uint MoveFlags = NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE;
 
     private readonly Func<string> _loadPositions;
     private readonly Action<string> _savePositions;
@@ -103,7 +102,7 @@ public partial class FloatingIconWindow : Window
         // focus out of the very field the dictation is to land in.
         var style = NativeMethods.GetWindowLongPtr(handle, NativeMethods.GWL_EXSTYLE);
         NativeMethods.SetWindowLongPtr(handle, NativeMethods.GWL_EXSTYLE,
-            (nint)(style | NativeMethods.WS_EX_TOOLWINDOW | NativeMethods.WS_EX_NOACTIVATE));
+            style | NativeMethods.WS_EX_TOOLWINDOW | NativeMethods.WS_EX_NOACTIVATE);
 
         // A mouse activation over the icon is swallowed rather than left for the default handling to
         // activate on, on top of the extended style above.
@@ -138,13 +137,13 @@ public partial class FloatingIconWindow : Window
 
         var (line, solid, brush) = state switch
         {
-            QuickAccessState.Aus => (MicrophoneOff as Geometry, null as Geometry, "BarMuted"),
-            QuickAccessState.KeinTextfeld => (NoField as Geometry, null as Geometry, "BarMuted"),
-            QuickAccessState.Bereit => (Microphone as Geometry, null as Geometry, "Accent"),
-            QuickAccessState.Aufnahme => (null as Geometry, RecordDot as Geometry, "Danger"),
-            QuickAccessState.Eingerastet => (LockShackle as Geometry, LockBody as Geometry, "Danger"),
-            QuickAccessState.Verarbeitung => (null as Geometry, BusyDots as Geometry, "Accent"),
-            QuickAccessState.Fehler => (WarningFrame as Geometry, WarningDot as Geometry, "Warning"),
+            QuickAccessState.Aus => (MicrophoneOff, null as Geometry, "BarMuted"),
+            QuickAccessState.KeinTextfeld => (NoField, null as Geometry, "BarMuted"),
+            QuickAccessState.Bereit => (Microphone, null as Geometry, "Accent"),
+            QuickAccessState.Aufnahme => (null as Geometry, RecordDot, "Danger"),
+            QuickAccessState.Eingerastet => (LockShackle, LockBody, "Danger"),
+            QuickAccessState.Verarbeitung => (null as Geometry, BusyDots, "Accent"),
+            QuickAccessState.Fehler => (WarningFrame, WarningDot, "Warning"),
             _ => throw new ArgumentOutOfRangeException(nameof(state)),
         };
 
@@ -217,7 +216,7 @@ public partial class FloatingIconWindow : Window
             // The margin is scaled by that monitor's own DPI, since SetWindowPos works in screen
             // pixels: at 144 DPI the 16 dip margin becomes (int)(16 × 1.5) = 24 pixels. If the DPI
             // query fails, a scale of 1.0 is used.
-            var dpi = NativeMethods.GetDpiForMonitor(monitor, 0, out var dpiX, out _) == 0 ? dpiX / 96.0 : 1.0;
+            var dpi = NativeMethods.GetDpiForMonitor(monitor, NativeMethods.MDT_EFFECTIVE_DPI, out var dpiX, out _) == 0 ? dpiX / 96.0 : 1.0;
             (x, y) = FloatingIconPlacement.DefaultPosition(work, width, height, (int)(EdgeMarginDip * dpi));
         }
 
