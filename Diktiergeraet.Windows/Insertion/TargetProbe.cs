@@ -344,7 +344,7 @@ internal sealed class TargetProbe : ITargetProbe
 
         // Start im unteren, Ende im oberen Wort
         return Ask(focus, NativeMethods.EM_GETSEL, out var selection)
-            && (int)(selection & 0xFFFF) != (int)((selection >> 16) & 0xFFFF);
+            && (selection & 0xFFFF) != ((selection >> 16) & 0xFFFF);
     }
 
     /// <summary>

@@ -80,7 +80,7 @@ public partial class OverlayWindow : Window
         // Tool window keeps the capsule out of Alt+Tab; no-activate keeps the foreground window
         // from changing when the capsule is shown or clicked.
         NativeMethods.SetWindowLongPtr(hwnd, NativeMethods.GWL_EXSTYLE,
-            (nint)(styles | NativeMethods.WS_EX_TOOLWINDOW | NativeMethods.WS_EX_NOACTIVATE));
+            styles | NativeMethods.WS_EX_TOOLWINDOW | NativeMethods.WS_EX_NOACTIVATE);
 
         // Clicks must not take the focus away from the application the text goes into.
         HwndSource.FromHwnd(hwnd)!.AddHook(WndProc);
