@@ -1436,8 +1436,7 @@ internal sealed class AppController : ISettingsHost, IDisposable
     /// </summary>
     private void RemoveAllPending()
     {
-        var preview = _controller.Preview;
-        if (preview is { Stored: true, CanRetry: true })
+        if (_controller.Preview is { Stored: true, CanRetry: true })
         {
             _controller.Cancel();
         }
@@ -1637,13 +1636,13 @@ internal sealed class AppController : ISettingsHost, IDisposable
         var state = _controller.Machine.State;
         // Push-to-talk only counts as latched while a recording exists, the hook is installed, and
         // the recording is latched.
-        var pushToTalkActive = state == DictationState.Recording
+        var latched = state == DictationState.Recording
             && _keyboard.IsInstalled
             && _pushToTalk.State == PushToTalkState.AufnahmeEingerastet;
         return QuickAccess.Evaluate(new QuickAccessInput(
             _settings.Enabled,
             state,
-            pushToTalkActive,
+            latched,
             _focus.Current,
             _microphone));
     }

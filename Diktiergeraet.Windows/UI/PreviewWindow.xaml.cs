@@ -90,11 +90,10 @@ public partial class PreviewWindow : Window
 
     private void OnActionClick(object sender, RoutedEventArgs e)
     {
-        var action = _action;
         // Signing in or fixing the key in the settings leaves the window open, so the recording can
         // be sent again afterwards; the account view closes it before handing over.
-        if (action == PreviewAction.ViewAccount) Close();
-        ActionRequested?.Invoke(action);
+        if (_action == PreviewAction.ViewAccount) Close();
+        ActionRequested?.Invoke(_action);
     }
 
     private void OnDiscardClick(object sender, RoutedEventArgs e)
