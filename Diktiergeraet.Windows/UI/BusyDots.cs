@@ -35,7 +35,7 @@ public sealed class BusyDots : FrameworkElement
 
     protected override void OnRender(DrawingContext drawingContext)
     {
-        var dark = TryFindResource("Accent") as Brush ?? Brushes.SeaGreen;
+        var accent = TryFindResource("Accent") as Brush ?? Brushes.SeaGreen;
         var animate = SystemParameters.ClientAreaAnimation;
         var spacing = ActualWidth / 3;
         // Four radians per second is a full pulse about every 1.6 s; each dot lags the one before
@@ -50,7 +50,7 @@ public sealed class BusyDots : FrameworkElement
             // Radius runs from 1.6 to 3.6 and opacity from 0.45 to 1 as the wave goes from 0 to 1.
             var radius = 1.6 + 2 * wave;
             drawingContext.PushOpacity(0.45 + 0.55 * wave);
-            drawingContext.DrawEllipse(dark, null, new Point(i * spacing + spacing / 2, ActualHeight / 2), radius, radius);
+            drawingContext.DrawEllipse(accent, null, new Point(i * spacing + spacing / 2, ActualHeight / 2), radius, radius);
             drawingContext.Pop();
         }
     }

@@ -249,7 +249,7 @@ internal partial class SettingsWindow : Window
     {
         var settings = _host.Settings;
         var hold = settings.Activation == ActivationMode.HoldCtrlWin;
-        var lock_ = settings.LatchKey switch
+        var latchText = settings.LatchKey switch
         {
             LatchKey.Space => "Die Leertaste rastet die Aufnahme währenddessen ein",
             LatchKey.Shift => "Die Umschalttaste rastet die Aufnahme währenddessen ein",
@@ -261,8 +261,8 @@ internal partial class SettingsWindow : Window
         ActivationHint.Text = hold
             ? "Strg + Windows gedrückt halten startet die Aufnahme, Loslassen schließt sie ab (wie ✓). "
               + "Kurzes Antippen fügt nichts ein. "
-              + (lock_.Length > 0
-                  ? $"{lock_}; dann mit ✓ oder erneut Strg + Windows abschließen. "
+              + (latchText.Length > 0
+                  ? $"{latchText}; dann mit ✓ oder erneut Strg + Windows abschließen. "
                   : "")
               + "Der Text wird am Cursor eingefügt; die Eingabetaste wird nie gedrückt und nichts wird abgeschickt. "
               + "Der bisherige Inhalt der Zwischenablage bleibt erhalten. "
