@@ -29,10 +29,7 @@ internal partial class AccountWindow : Window
         _monitor = monitor;
         _log = log;
         VersionText.Text = version;
-        ProcessingText.Text =
-            "Zum Erkennen und Aufbereiten werden deine Aufnahme und der erkannte Text an den Dienst und von dort an OpenAI übertragen. " +
-            "Ein Verlauf deiner Diktate wird nicht gespeichert. Kann eine Aufnahme nicht gleich verarbeitet werden, bleibt sie verschlüsselt auf diesem PC, bis sie verarbeitet ist, " +
-            "und ihr fertiger Text, bis du ihn übernommen hast – beides höchstens 24 Stunden ab der Aufnahme; gelöscht wird dann, sobald Soter läuft.";
+        ProcessingText.Text = AccountUi.ProcessingNotice;
         _monitor.Changed += OnMonitorChanged;
         ShowAccount();
         Loaded += async (_, _) => await RefreshAsync();

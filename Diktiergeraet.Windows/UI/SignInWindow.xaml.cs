@@ -40,11 +40,7 @@ namespace Diktiergeraet.Windows.UI
             _client = client;
             _signedIn = signedIn;
             _log = log;
-            ProcessingText.Text = "Zum Erkennen und Aufbereiten werden deine Aufnahme und der erkannte Text "
-                + "an den Dienst und von dort an OpenAI übertragen. Ein Verlauf deiner Diktate wird nicht "
-                + "gespeichert. Kann eine Aufnahme nicht gleich verarbeitet werden, bleibt sie verschlüsselt "
-                + "auf diesem PC, bis sie verarbeitet ist, und ihr fertiger Text, bis du ihn übernommen hast "
-                + "– beides höchstens 24 Stunden ab der Aufnahme; gelöscht wird dann, sobald Soter läuft.";
+            ProcessingText.Text = AccountUi.ProcessingNotice;
             _resendTimer.Tick += (_, _) => UpdateResend();
             ShowLinks();
             ApplyMode();
@@ -185,7 +181,7 @@ namespace Diktiergeraet.Windows.UI
             else
             {
                 block.SetResourceReference(TextBlock.ForegroundProperty, "HintText");
-                block.Text = title + ": Dieser Text ist in Vorbereitung.";
+                block.Text = title + ": " + AccountUi.LegalPending;
             }
             LinksPanel.Children.Add(block);
         }
