@@ -226,7 +226,7 @@ internal sealed class ClipboardBackup
         if (bytes == 0 || bytes > MaxBytes)
             return null;
 
-        var data = new byte[(int)bytes];
+        var data = new byte[bytes];
         // A read of a different size makes this format abort the capture.
         return GetEnhMetaFileBits(handle, bytes, data) == bytes ? data : null;
     }

@@ -95,7 +95,7 @@ public partial class OverlayWindow : Window
         if (message == NativeMethods.WM_MOUSEACTIVATE)
         {
             handled = true;
-            return new nint(NativeMethods.MA_NOACTIVATE);
+            return NativeMethods.MA_NOACTIVATE;
         }
         return nint.Zero;
     }
