@@ -4,7 +4,7 @@ namespace Diktiergeraet.Core.Client;
 ///
 /// Meldet der Dienst seine Schritte, folgen «Übertrage …», «Erkenne Sprache …» und «Formatiere Text …»
 /// aufeinander, und die Anzeige rückt nur vorwärts. Meldet er sie nicht, bleibt der allgemeine Text
-/// «Wird verarbeitet …» bis zum Ende (§6.26, BP-364).
+/// «Wird verarbeitet …» bis zum Ende (§6.26).
 /// </summary>
 public sealed class PhaseProgress
 {
@@ -25,7 +25,7 @@ public sealed class PhaseProgress
     }
 
     /// <summary>Der erste angezeigte Text: mit einer Fortschrittsmitteilung beginnt die Übertragung, ohne sie
-    /// läuft die Verarbeitung bereits (§6.26, BP-364, BP-386).</summary>
+    /// läuft die Verarbeitung bereits (§6.26).</summary>
     public static string InitialText(bool serviceReportsPhases) =>
         serviceReportsPhases ? "Übertrage …" : "Wird verarbeitet …";
 
@@ -61,7 +61,7 @@ public sealed class PhaseProgress
     }
 
     /// <summary>Der Dienst meldet keine Schritte: solange noch kein Schritt gemeldet wurde, gilt fortan der
-    /// allgemeine Text. Nach einer gemeldeten Phase fällt die Anzeige nicht zurück (BP-386).
+    /// allgemeine Text. Nach einer gemeldeten Phase fällt die Anzeige nicht zurück.
     /// Rückgabe: die Anzeige muss auffrischen.</summary>
     public bool RouteMissing()
     {
